@@ -1,0 +1,9 @@
+/*
+ * Declares the internal Dlt645 class, which has no members.
+ */
+namespace Protocol_Tool
+{
+    class Dlt645
+    {
+    }
+}
