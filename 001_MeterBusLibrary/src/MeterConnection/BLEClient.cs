@@ -8,8 +8,9 @@
  * DataReceived; Send clears revTemp and RevEnd before writing, then polls RevEnd until a reply
  * arrives or time runs out.
  */
-using BLE.BLEHelper;
-using SYS_Tools.DH_Tools;
+using BLE;
+using static BLE.BLEHelper;
+using static SYS_Tools.DH_Tools;
 using System;
 using System.Collections.Generic;
 using System.Runtime.ConstrainedExecution;
@@ -17,7 +18,7 @@ using System.Security.Policy;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
-using Windows.UI.Popups;
+using SYS_Tools;
 
 namespace MeterConnection
 {

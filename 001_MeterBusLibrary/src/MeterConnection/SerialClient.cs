@@ -8,7 +8,6 @@
  * waits for, while SendDataNoWait only writes.
  */
 using SerialPortPackage;
-using SerialPortPackage.DebugUint;
 using SYS_Tools;
 using static SYS_Tools.DH_Tools;
 using System;

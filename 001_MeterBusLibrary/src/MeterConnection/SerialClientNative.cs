@@ -7,8 +7,8 @@
  * than the per-baud gap from CBasic.ByteToByteTimeout. Outside a SendData call, incoming bytes are
  * read in the event handler and raised through DataReceived.
  */
-using Protocol_Tool.Modbus;
-using SYS_Tools.DH_Tools;
+using static Protocol_Tool.Modbus;
+using static SYS_Tools.DH_Tools;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -7,8 +7,8 @@
  * the per-baud gap. Between queries, the event handler always drains the port and forwards a copy
  * of what it read.
  */
-using Protocol_Tool.Modbus;
-using SYS_Tools.DH_Tools;
+using static Protocol_Tool.Modbus;
+using static SYS_Tools.DH_Tools;
 using System;
 using System.Collections;
 using System.IO.Ports;

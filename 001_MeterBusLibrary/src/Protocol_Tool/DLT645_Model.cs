@@ -6,7 +6,7 @@
  * leading FE bytes from a reply, and SimpleCheckRev compares the reply with the request token by
  * token.
  */
-using SYS_Tools.DH_Tools;
+using static SYS_Tools.DH_Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -506,10 +506,10 @@ namespace Protocol_Tool
                     // interval, slide time, display time, LED time, so reordering these calls
                     // changes the byte positions in the frame.
                     byte[] buffer = new byte[] { commond_0, Address, commond_3 };
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_4);
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_5);
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_6_7);
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_8_9);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_4);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_5);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_6_7);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_8_9);
                     return SendCommandBuild(buffer, ref errorMsg);
                 }
                 catch (Exception error)
@@ -618,7 +618,7 @@ namespace Protocol_Tool
                         return null;
                     }
                     byte[] buffer = new byte[] { commond_0, Address, commond_3 };
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_4_5);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_4_5);
                     return SendCommandBuild(buffer, ref errorMsg);
                 }
                 catch (Exception error)
@@ -646,7 +646,7 @@ namespace Protocol_Tool
                         return null;
                     }
                     byte[] buffer = new byte[] { commond_0, Address, commond_3 };
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_4);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_4);
                     return SendCommandBuild(buffer, ref errorMsg);
                 }
                 catch (Exception error)
@@ -674,7 +674,7 @@ namespace Protocol_Tool
                         return null;
                     }
                     byte[] buffer = new byte[] { commond_0, Address, commond_3 };
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_4_6);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_4_6);
                     return SendCommandBuild(buffer, ref errorMsg);
                 }
                 catch (Exception error)
@@ -701,7 +701,7 @@ namespace Protocol_Tool
                         return null;
                     }
                     byte[] buffer = new byte[] { commond_0, Address, commond_3 };
-                    buffer = SYS_Tools.FenreNor.ByteHandling.AddBytes(buffer, commond_4_5);
+                    buffer = SYS_Tools.DH_Tools.ByteHandling.AddBytes(buffer, commond_4_5);
                     return SendCommandBuild(buffer, ref errorMsg);
                 }
                 catch (Exception error)
@@ -1280,7 +1280,7 @@ namespace Protocol_Tool
                                 {
                                     Int16 val = (Int16)value;
                                     string hexStr = "";
-                                    stringValue = SYS_Tools.FenreNor.StrHandling.ConvertWithNum.Int16ToHexStr(val, ref hexStr).Replace(" ", "");
+                                    stringValue = SYS_Tools.DH_Tools.StrHandling.ConvertWithNum.Int16ToHexStr(val, ref hexStr).Replace(" ", "");
                                 }
                                 break;
                             case @"Current_UnResettable_Total_Import_Normal_HardwareVersion_None_None":
@@ -1316,7 +1316,7 @@ namespace Protocol_Tool
                                 {
                                     int val = (int)value;
                                     string hexStr = "";
-                                    stringValue = SYS_Tools.FenreNor.StrHandling.ConvertWithNum.IntToHexStr(val, ref hexStr).Replace(" ", "");
+                                    stringValue = SYS_Tools.DH_Tools.StrHandling.ConvertWithNum.IntToHexStr(val, ref hexStr).Replace(" ", "");
                                 }
                                 break;
                             // The first two hardware serial parts are converted through long and
@@ -1327,7 +1327,7 @@ namespace Protocol_Tool
                                 {
                                     long val = (long)value;
                                     string Result = "";
-                                    stringValue = SYS_Tools.FenreNor.StrHandling.ConvertWithNum.Int64ToHexStr(val, ref Result).Replace(" ", "");
+                                    stringValue = SYS_Tools.DH_Tools.StrHandling.ConvertWithNum.Int64ToHexStr(val, ref Result).Replace(" ", "");
                                 }
                                 break;
                             case @"Current_UnResettable_Total_Import_Normal_HardwareSerialNumberP2_None_None":
@@ -1335,7 +1335,7 @@ namespace Protocol_Tool
                                 {
                                     long val = (long)value;
                                     string Result = "";
-                                    stringValue = SYS_Tools.FenreNor.StrHandling.ConvertWithNum.Int64ToHexStr(val, ref Result).Replace(" ", "");
+                                    stringValue = SYS_Tools.DH_Tools.StrHandling.ConvertWithNum.Int64ToHexStr(val, ref Result).Replace(" ", "");
                                 }
                                 break;
                             case @"Current_UnResettable_Total_Import_Normal_HardwareSerialNumberP3_None_None":
@@ -1343,7 +1343,7 @@ namespace Protocol_Tool
                                 {
                                     int val = (int)value;
                                     string Result = "";
-                                    stringValue = SYS_Tools.FenreNor.StrHandling.ConvertWithNum.IntToHexStr(val, ref Result).Replace(" ", "");
+                                    stringValue = SYS_Tools.DH_Tools.StrHandling.ConvertWithNum.IntToHexStr(val, ref Result).Replace(" ", "");
                                 }
                                 break;
 
@@ -1462,7 +1462,7 @@ namespace Protocol_Tool
                         string HardwareSerialNumberP2 = DealWithDataDic["HardwareSerialNumberP2"];
                         string HardwareSerialNumberP3 = DealWithDataDic["HardwareSerialNumberP3"];
 
-                        DealWithDataDic.Add("HardwareSerialNumberTotal", SYS_Tools.FenreNor.StrHandling.ConvertHexStrToASCII(HardwareSerialNumberP1 + HardwareSerialNumberP2 + HardwareSerialNumberP3));
+                        DealWithDataDic.Add("HardwareSerialNumberTotal", SYS_Tools.DH_Tools.StrHandling.ConvertHexStrToASCII(HardwareSerialNumberP1 + HardwareSerialNumberP2 + HardwareSerialNumberP3));
                     }
                     #endregion
                     #region 显示分析数据
@@ -1470,7 +1470,7 @@ namespace Protocol_Tool
                     // before the dictionary is returned.
                     foreach (string val in DealWithDataDic.Keys)
                     {
-                        SYS_Tools.FenreNor.ConsoleControl.CCLog("DLL:" + val + "," + DealWithDataDic[val], false, SYS_Tools.FenreNor.ConsoleType.Info);
+                        SYS_Tools.DH_Tools.ConsoleControl.CCLog("DLL:" + val + "," + DealWithDataDic[val], false, SYS_Tools.DH_Tools.ConsoleType.Info);
                     }
                     #endregion
                     return DealWithDataDic;
@@ -1624,7 +1624,7 @@ namespace Protocol_Tool
                     // the result of CopyBuffer on that array is what the caller receives.
                     Array.Copy(buffer_D2, step, buffer_D2, 0, cursor);
                     Array.Resize(ref buffer_D2, cursor);
-                    return SYS_Tools.FenreNor.ByteHandling.CopyBuffer(buffer_D2);
+                    return SYS_Tools.DH_Tools.ByteHandling.CopyBuffer(buffer_D2);
 
                 }
                 catch (Exception e)

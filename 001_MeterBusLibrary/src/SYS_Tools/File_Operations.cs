@@ -8,7 +8,7 @@
  * Most helpers join folder and file name by plain concatenation, so the file name must carry the
  * leading backslash, as the log names do.
  */
-using SYS_Tools.DH_Tools;
+using static SYS_Tools.DH_Tools;
 
 using Newtonsoft.Json;
 

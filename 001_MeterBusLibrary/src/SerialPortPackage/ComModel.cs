@@ -7,7 +7,6 @@
  * written and replies arrive through the event.
  */
 using SerialPortPackage;
-using SerialPortPackage.DebugUint;
 using SYS_Tools;
 using static SYS_Tools.DH_Tools;
 using System;

@@ -15,10 +15,10 @@ using System.IO.Ports;
 using System.Threading;
 using System.Windows.Forms;
 using MeterConnection;
-using Protocol_Tool.Modbus;
+using static Protocol_Tool.Modbus;
 using SerialPortPackage;
 using SYS_Tools;
-using SYS_Tools.DH_Tools;
+using static SYS_Tools.DH_Tools;
 
 namespace Com_ComTools
 {
@@ -539,7 +539,7 @@ namespace Com_ComTools
 						}));
 						// This call differs from the one in SendMessageModbusWithHexWithoutCRCChek
 						// only in its third argument being true.
-						bool flag = RTU.RevCheck(array, array2, ref errorMsg, true, true);
+						bool flag = RTU.RevCheck(array, array2, out errorMsg, true, true);
 						if (revStr.Length == 0 || !flag)
 						{
 							errorMsg = "CheckError";
@@ -602,7 +602,7 @@ namespace Com_ComTools
 						{
 							' '
 						}));
-						bool flag = RTU.RevCheck(array, array2, ref errorMsg, false, true);
+						bool flag = RTU.RevCheck(array, array2, out errorMsg, false, true);
 						if (!flag)
 						{
 							errorMsg = "CheckError";

@@ -15,10 +15,10 @@ using System.Threading;
 using System.Windows.Forms;
 using MeterConnection;
 using Protocol_Tool;
-using Protocol_Tool.Modbus;
+using static Protocol_Tool.Modbus;
 using SerialPortPackage;
 using SYS_Tools;
-using SYS_Tools.DH_Tools;
+using static SYS_Tools.DH_Tools;
 
 namespace Com_ComTools
 {
@@ -603,7 +603,7 @@ namespace Com_ComTools
                 revStr = StrHandling.ConvertByteToString_16(revBuf, 0);
                 var revStrList = new List<string>(revStr.Split(' '));
                 // Any errorMsg RevCheck sets is replaced with CheckError when the check fails.
-                var chk = RTU.RevCheck(sendBuf, revBuf, ref errorMsg, true, true);
+                var chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, true, true);
 
                 // An empty reply string also counts as a failed check.
                 if (revStr.Length == 0 || !chk)
@@ -663,7 +663,7 @@ namespace Com_ComTools
                 var revStrList = new List<string>(revStr.Split(' '));
                 // Only the first flag differs from the checked variant; the result still decides
                 // CheckError.
-                var chk = RTU.RevCheck(sendBuf, revBuf, ref errorMsg, false, true);
+                var chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, false, true);
 
                 if (!chk)
                 {

@@ -14,7 +14,7 @@ namespace MeterBusLibrary.Domain
     {
         /// <summary>
         /// Gives the byte count of the value: the bit width from LenghtsInBits divided by 8, so 48
-        /// bits for _6_byte_int gives 6. Variable length returns -1 because its size sits in the
+        /// bits for _12_digit_BCD gives 6. Variable length returns -1 because its size sits in the
         /// value's own first byte, as VariableLengthData.ReadValue reads it; a DataTypes value
         /// missing from the table throws KeyNotFoundException.
         /// </summary>
@@ -32,25 +32,24 @@ namespace MeterBusLibrary.Domain
         public bool Extension { get; }
 
         /// <summary>
-        /// Bit widths per data type; _no_data maps to 0, so Length is 0, and the _variable_length
+        /// Bit widths per data type; _No_data maps to 0, so Length is 0, and the _variable_length
         /// entry is never read because Length returns early.
         /// </summary>
         private Dictionary<DataTypes, int> LenghtsInBits = new Dictionary<DataTypes, int>
         {
-            { DataTypes._no_data, 0 },
-            { DataTypes._8_bit_int, 8 },
-            { DataTypes._16_bit_int, 16 },
-            { DataTypes._32_bit_int, 32 },
-            { DataTypes._64_bit_int, 64 },
-            { DataTypes._8_digit_BCD, 8 },
-            { DataTypes._12_digit_BCD, 16 },
-            { DataTypes._14_digit_BCD, 24 },
-            { DataTypes._16_digit_BCD, 32 },
+            { DataTypes._No_data, 0 },
+            { DataTypes._8_Bit_Integer, 8 },
+            { DataTypes._16_Bit_Integer, 16 },
+            { DataTypes._32_Bit_Integer, 32 },
+            { DataTypes._64_Bit_Integer, 64 },
+            { DataTypes._2_digit_BCD, 8 },
+            { DataTypes._4_digit_BCD, 16 },
+            { DataTypes._6_digit_BCD, 24 },
+            { DataTypes._8_digit_BCD, 32 },
 
             { DataTypes._variable_length, 0 },
 
-            { DataTypes._6_byte_int, 48 },
-            { DataTypes._12_digit_BCD_2, 64 },
+            { DataTypes._12_digit_BCD, 48 },
         };
 
         /// <summary>
