@@ -127,6 +127,36 @@ namespace BLE
             }
         }
 
+        /// <summary>
+        /// Stops the device watcher and the advertisement watcher that StartBleDeviceWatcher
+        /// started and detaches their handlers; the dictionaries keep what was found.
+        /// </summary>
+        public void StopBleDeviceWatcher()
+        {
+            try
+            {
+                if (deviceWatcher != null)
+                {
+                    deviceWatcher.Added -= DeviceWatcher_Added;
+                    deviceWatcher.Updated -= DeviceWatcher_Updated;
+                    deviceWatcher.Removed -= DeviceWatcher_Removed;
+                    deviceWatcher.EnumerationCompleted -= DeviceWatcher_EnumerationCompleted;
+                    deviceWatcher.Stopped -= DeviceWatcher_Stopped;
+                    deviceWatcher.Stop();
+                    deviceWatcher = null;
+                }
+                if (BLEAdvertisementWatcher != null)
+                {
+                    BLEAdvertisementWatcher.Received -= AdvertisementWatcher_Received;
+                    BLEAdvertisementWatcher.Stop();
+                    BLEAdvertisementWatcher = null;
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
 
         BluetoothLEAdvertisementWatcher BLEAdvertisementWatcher;
 
@@ -381,6 +411,38 @@ namespace BLE
                     return null;
                 }
 
+            }
+
+            /// <summary>
+            /// 断开：去除发现，释放设备，isConnected 为 false
+            /// </summary>
+            public bool DisConnect(ref string errorMsg)
+            {
+                try
+                {
+                    if (callback_Characteristic != null)
+                    {
+                        UnhookNotify(ref errorMsg);
+                    }
+                    if (ble_Device != null)
+                    {
+                        ble_Device.ConnectionStatusChanged -= ConnectionStatusChanged;
+                        ble_Device.Dispose();
+                        ble_Device = null;
+                    }
+                    ble_Services = null;
+                    ble_Service = null;
+                    ble_Characteristics = null;
+                    ble_Characteristic = null;
+                    callback_Characteristic = null;
+                    isConnected = false;
+                    return true;
+                }
+                catch (Exception e)
+                {
+                    errorMsg = e.Message;
+                    return false;
+                }
             }
 
             /// <summary>

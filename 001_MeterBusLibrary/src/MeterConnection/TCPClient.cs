@@ -46,14 +46,16 @@ namespace MeterConnection
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 var t = socket.BeginConnect(IP, Port, null, null);
-                // WaitOne returns after timeOut ms or as soon as the attempt completes; only an
-                // attempt still pending at that point is reported as ConnectError.
+                // WaitOne returns after timeOut ms or as soon as the attempt completes; an
+                // attempt still pending at that point is reported as ConnectError, and a refused
+                // one throws in EndConnect and is reported by the catch.
                 t.AsyncWaitHandle.WaitOne(timeOut, true);
                 if (!t.IsCompleted)
                 {
                     errorMsg = "ConnectError";
                     return false;
                 }
+                socket.EndConnect(t);
                 return true;
             }
             catch (Exception ex)

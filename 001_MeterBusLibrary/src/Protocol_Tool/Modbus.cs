@@ -195,14 +195,14 @@ namespace Protocol_Tool
                     // carry no CRC.
                     if (checkCRC && !Modbus.CRC.IsCrcOK(revBuffer))
                     {
-                        errorMsg = "DLL: lengthError";
+                        errorMsg = "DLL: crcError";
                         return false;
                     }
                     // Index 1 is read below, so each buffer needs at least three bytes: address,
                     // function code and one more byte.
                     if (sendBuffer.Length < 3 || revBuffer.Length < 3)
                     {
-                        errorMsg = "DLL: crcError";
+                        errorMsg = "DLL: lengthError";
                         return false;
                     }
 
@@ -999,7 +999,7 @@ namespace Protocol_Tool
                 {
                     // Writes one JSON object per template, the same line format that
                     // ConvertFromJsonStr reads back.
-                    return JsonConvertHelper.JsonHelper.ToJson<Modbus.RTU.Analysis>(cpm);
+                    return JsonConvertHelper.JsonHelper.ToJson(cpm);
                 }
 
                 /// <summary>

@@ -134,7 +134,7 @@ namespace SerialPortPackage
             {
                 if (sendBuf == null) return false;
                 var result = comPort.sendCommandToSerial(sendBuf);
-                return false;
+                return result;
             }
             catch (Exception ex)
             {
