@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 bash scripts/install.sh
 dotnet build examples/ReadMeter/ReadMeter.csproj -nologo -v q
 meter_env=$(bash stubs/MeterStub/start.sh)
-trap 'bash stubs/MeterStub/stop.sh' EXIT
+trap "bash '$PWD/stubs/MeterStub/stop.sh'" EXIT
 eval "$meter_env"
 cd examples/ReadMeter/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then mono ReadMeter.exe; else xvfb-run -a mono ReadMeter.exe; fi

@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 bash scripts/install.sh
 dotnet build MeterBus.slnx -nologo -v q
 meter_env=$(bash stubs/MeterStub/start.sh)
-trap 'bash stubs/MeterStub/stop.sh' EXIT
+trap "bash '$PWD/stubs/MeterStub/stop.sh'" EXIT
 eval "$meter_env"
 set +e
 xvfb-run -a dotnet test tests/MeterBus.Tests.csproj --no-build -nologo 2>&1 | tee /tmp/meterbus-test.log
