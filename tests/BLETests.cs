@@ -79,6 +79,23 @@ namespace MeterBus.Tests
             }
         }
 
+        [Fact]
+        public void J23_SearchBLEDCM_FindsAMeterWhoseAddressStartsWithZero()
+        {
+            string saved = Environment.GetEnvironmentVariable("BLE_METER_ADDRESS");
+            Environment.SetEnvironmentVariable("BLE_METER_ADDRESS", "0a:1b:2c:3d:4e:5f");
+            try
+            {
+                string errorMsg = "";
+                var meter = Assert.Single(BLEClient.SearchBLEDCM(ref errorMsg).Values);
+                Assert.Equal("0a:1b:2c:3d:4e:5f", meter.Simpleid);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BLE_METER_ADDRESS", saved);
+            }
+        }
+
         #endregion
 
         #region J24 连接、收发、读特征、断开
@@ -190,6 +207,26 @@ namespace MeterBus.Tests
 
             Assert.False(model.GetCharacteristic("4660", ref errorMsg));
             Assert.Equal("", errorMsg);
+            model.DisConnect(ref errorMsg);
+        }
+
+        [Fact]
+        public void J24_BLEModel_HookNotifyAgainAfterASend_RaisesDataReceivedOncePerReply()
+        {
+            var model = OpenModel();
+            string errorMsg = "";
+            int replies = 0;
+            model.DataReceived += data => Interlocked.Increment(ref replies);
+
+            // Hook 0xFFC2, write to 0xFFC1 (selecting it), then hook and write again.
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(model.HookNotify("65472", "65474", ref errorMsg), errorMsg);
+                Assert.True(model.SendData(new byte[] { 1 }, ref errorMsg, "65472", "65473"), errorMsg);
+                Thread.Sleep(300);
+            }
+
+            Assert.Equal(2, replies);
             model.DisConnect(ref errorMsg);
         }
 

@@ -83,9 +83,9 @@ namespace MeterBus.Tests
 
             Code01Model parsed = new Code01Model(text, ref err);
             Assert.Equal("", err);
-            // The parser leaves Key (position 1) unread; every other field comes back.
-            foreach (var p in typeof(Code01Model).GetProperties().Where(p => p.Name != "Key"))
+            foreach (var p in typeof(Code01Model).GetProperties())
                 Assert.True(Equals(p.GetValue(built), p.GetValue(parsed)), p.Name);
+            Assert.Equal(text, parsed.ToString());
             Assert.Equal("-1", parsed.AllowForward);
             Assert.Equal(7, parsed.DevMark);
             Assert.True(parsed.Code01Check(ref err));

@@ -269,6 +269,27 @@ namespace MeterBus.Tests
                 raw.Skip(15).Take(16).ToArray());
         }
 
+        [Fact]
+        public void J13_ReadBinaryFile_LeavesTheFileFreeForTheNextRecord()
+        {
+            Assert.True(File_Operations.BinaryFile.OutputBinaryToFile("MeterA#01", dir, "\\rec.txt"));
+            File_Operations.BinaryFile.ReadBinaryFile(dir + "\\Bin", "\\rec.bin");
+            Assert.True(File_Operations.BinaryFile.OutputBinaryToFile("MeterB#02", dir, "\\rec.txt"));
+        }
+
+        [Theory]
+        // The data text also found in the label, or the label being the data text.
+        [InlineData("Meter01#01")]
+        [InlineData("AB#AB")]
+        // Characters of more than one byte in the label.
+        [InlineData("电表#01")]
+        public void J13_BinaryRecord_ReadsBackTheLabelAsWritten(string msg)
+        {
+            File_Operations.BinaryFile.OutputBinaryToFile(msg, dir, "\\rec.txt");
+            List<string> records = File_Operations.BinaryFile.AnalysisBin(File_Operations.BinaryFile.ReadBinaryFile(dir + "\\Bin", "\\rec.bin"));
+            Assert.Matches(@"^\d{6}:" + msg + "$", Assert.Single(records));
+        }
+
         [Theory]
         // Bytes after the last &&& are an unfinished record and are left out.
         [InlineData("A#|||&&&B#", new[] { "A#" })]

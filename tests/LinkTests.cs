@@ -159,6 +159,23 @@ namespace MeterBus.Tests
             Assert.False(link.isConnected);
         }
 
+        // J20: 57600 baud, which CBasic's gap table lacks; the reply ends on its checks.
+        [Fact]
+        public void SerialClient_Modbus_At57600_ReadsTheReplyWhole()
+        {
+            IMeterConnection link = SerialLink("SerialClient_Modbus", MeterStand.Link, "57600");
+            string err = "";
+            try
+            {
+                Assert.True(link.Connect(ref err), err);
+                MeterStand.AssertRtuVoltages(link.SendData(MeterStand.ReadRtu, ref err, 1000));
+            }
+            finally
+            {
+                Close(link);
+            }
+        }
+
         // J17, J19, J20: a request the meter does not answer (another address) gives null after the
         // timeout; SerialClient also gives null when the port is closed.
         [Theory]
@@ -184,25 +201,22 @@ namespace MeterBus.Tests
             if (kind == "SerialClient") Assert.Null(link.SendData(MeterStand.ReadRtu, ref err, 300));
         }
 
-        // J17: bytes no send waits for come through DataReceived.
+        // J17: a reply no send waits for, arriving a byte at a time, comes through DataReceived
+        // once and whole, and ReadData returns it whole.
         [Fact]
-        public void SerialClient_RaisesDataReceived_ForAReplyNoSendWaitsFor()
+        public void SerialClient_RaisesDataReceived_OnceForAReplyNoSendWaitsFor()
         {
             var client = new SerialClient(MeterStand.Link, "9600", "None", "8", "One");
-            var got = new List<byte>();
-            var done = new ManualResetEventSlim();
-            client.DataReceived += data =>
-            {
-                lock (got) got.AddRange(data);
-                if (got.Count >= 17) done.Set();
-            };
+            var pieces = new List<byte[]>();
+            client.DataReceived += data => { lock (pieces) pieces.Add(data); };
             string err = "";
             try
             {
                 Assert.True(client.Connect(ref err), err);
                 Assert.True(client.SendDataNoWait(MeterStand.ReadRtu, ref err));
-                Assert.True(done.Wait(2000));
-                lock (got) MeterStand.AssertRtuVoltages(got.ToArray());
+                MeterStand.AssertRtuVoltages(client.ReadData(ref err, 1000));
+                Thread.Sleep(200);
+                lock (pieces) MeterStand.AssertRtuVoltages(Assert.Single(pieces));
             }
             finally
             {
@@ -247,12 +261,12 @@ namespace MeterBus.Tests
         public void ComModel_WithSubscriber_DeliversTheReplyThroughDataReceived()
         {
             var com = new ComModel();
-            string text = "";
+            var texts = new List<string>();
             var done = new ManualResetEventSlim();
             com.DataReceived += s =>
             {
-                text += (text.Length > 0 ? " " : "") + s;
-                if (text.Length >= MeterStand.ReplyHex.Length) done.Set();
+                lock (texts) texts.Add(s);
+                done.Set();
             };
             com.ControlInit(new List<string>());
             string err = "", withCrc = "", rev = "";
@@ -262,7 +276,8 @@ namespace MeterBus.Tests
                 Assert.False(com.SendMessageModbusWithHex(MeterStand.ReadHex, ref withCrc, ref rev, ref err));
                 Assert.Equal("CheckError", err);
                 Assert.True(done.Wait(2000));
-                Assert.Equal(MeterStand.ReplyHex, text);
+                Thread.Sleep(200);
+                lock (texts) Assert.Equal(MeterStand.ReplyHex, Assert.Single(texts));
             }
             finally
             {

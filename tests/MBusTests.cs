@@ -75,6 +75,16 @@ namespace MeterBus.Tests
             Assert.Equal(expected, ToHex(frame));
         }
 
+        [Fact]
+        public void SendCommandBuild_FramesUpTo255Bytes()
+        {
+            string errorMsg = "";
+            byte[] frame = MBus.SendCommandBuild(new byte[255], ref errorMsg);
+            Assert.Equal("68 FF FF 68", ToHex(frame.Take(4).ToArray()));
+            Assert.Null(MBus.SendCommandBuild(new byte[256], ref errorMsg));
+            Assert.Equal("bufLengthError", errorMsg);
+        }
+
         [Theory]
         [InlineData("SetBaudrate", "this baud rate is not supported")]
         [InlineData("SetCT1", "CT1 Value Error")]
@@ -105,6 +115,14 @@ namespace MeterBus.Tests
             string errorMsg = "";
             byte[] payload = MBus.Analysis.ReadDataCleaning(LongFrame(Reply), ref errorMsg);
             Assert.Equal(Reply, ToHex(payload));
+        }
+
+        [Fact]
+        public void ReadDataCleaning_KeepsAFrameOfTheLongestLength()
+        {
+            string body = Reply.Substring(0, 44) + string.Concat(Enumerable.Repeat(" 2F", 240));
+            string errorMsg = "";
+            Assert.Equal(body, ToHex(MBus.Analysis.ReadDataCleaning(LongFrame(body), ref errorMsg)));
         }
 
         [Theory]
@@ -182,8 +200,28 @@ namespace MeterBus.Tests
             }, lines);
         }
 
+        /// <summary>
+        /// A stored (historic) value and a sub-unit's value are listed but are not the reading.
+        /// </summary>
+        [Fact]
+        public void AnalysisDataDetail_TakesOnlyTheCurrentValueOfTheMeter()
+        {
+            byte[] frame = LongFrame(Reply.Substring(0, 44) + " 04 83 3B 40 E2 01 00 44 83 3B 10 27 00 00 84 40 83 3B 20 4E 00 00");
+            string errorMsg = "";
+
+            Assert.Equal("123.456", MBus.Analysis.AnalysisDataDetail(frame, "ImportkWh", ref errorMsg)["ImportkWh"]);
+            Assert.Equal(new[]
+            {
+                "Instantaneous ActiveEnergy_Wh Import Tariff 0 Storage 0|123456",
+                "Instantaneous ActiveEnergy_Wh Import Tariff 0 Storage 1|10000",
+                "Instantaneous ActiveEnergy_Wh Import Tariff 0 Storage 0|20000",
+            }, MBus.Analysis.AnalysisRawData(frame, ref errorMsg));
+        }
+
         [Theory]
         [InlineData("bad checksum", "CheckSumError")]
+        [InlineData("wrong stop byte", "DataLengthError")]
+        [InlineData("unequal L", "CountError")]
         [InlineData("ack", "Data Error")]
         [InlineData("other CI", "CI Error")]
         public void Analysis_RefusesWhatIsNotAVariableDataReply(string frameKind, string expectedMsg)
@@ -192,6 +230,8 @@ namespace MeterBus.Tests
                 : frameKind == "other CI" ? LongFrame("08 05 78")
                 : LongFrame(Reply);
             if (frameKind == "bad checksum") frame[frame.Length - 2]++;
+            if (frameKind == "wrong stop byte") frame[frame.Length - 1]++;
+            if (frameKind == "unequal L") frame[2]++;
 
             string detailMsg = "", rawMsg = "";
             Assert.Null(MBus.Analysis.AnalysisDataDetail(frame, "U1", ref detailMsg));

@@ -351,6 +351,16 @@ namespace MeterBus.Tests
             Assert.Throws<IndexOutOfRangeException>(() => Analysis.Analysis0464(string.Join(" ", tokens.Take(120))));
         }
 
+        [Fact]
+        public void J3_FloatNearMaxValueDecodesInFull()
+        {
+            EnsureDefaults();
+            string err = "";
+            var res = Analysis.AnalysisData("01 04 00 C8 00 06", ToHex(WithCrc("01 04 0C 43 67 B3 33 7F 7F FF FF 42 47 EB 85")), ref err);
+            Assert.Equal(new Dictionary<string, string>
+                { { "U1", "231.7" }, { "U2", "340282350000000000000000000000000000000" }, { "U3", "49.98" } }, res);
+        }
+
         // ---------------------------------------------------------------- J4
 
         [Theory]
@@ -395,6 +405,14 @@ namespace MeterBus.Tests
             Assert.Equal(ThreeFloats, Modbus.TCP.Analysis.GetValidData(ToHex(reply), ref err));
             Assert.Equal("231", Modbus.TCP.Analysis.AnalysisDataDetail(ThreeFloats, "U1,U2", ref err)["U2"]);
             Assert.Equal("", err);
+        }
+
+        [Fact]
+        public void J5_TcpDetailKeepsANaNReading()
+        {
+            string err = "";
+            Assert.Equal(new Dictionary<string, string> { { "U1", "231.7" }, { "U2", "NaN" }, { "U3", "49.98" } },
+                Modbus.TCP.Analysis.AnalysisDataDetail("43 67 B3 33 7F C0 00 00 42 47 EB 85", "U1,U2,U3", ref err));
         }
 
         [Theory]

@@ -120,6 +120,59 @@ namespace MeterBus.Tests
             });
         }
 
+        // J25, J26: after SetCmbBaudAndLock, a connect and a disconnect give back the port box and
+        // Refresh, while the four format boxes stay fixed.
+        [Theory]
+        [InlineData("ComControlTransverse")]
+        [InlineData("ComControl")]
+        public void Panel_LockedConnectAndDisconnect_GiveBackThePortBoxAndRefresh(string kind)
+        {
+            WithPanel(kind, panel =>
+            {
+                panel.Init();
+                Assert.True(panel.SetCmbBaudAndLock(new List<string> { "9600" }, "9600", out string err), err);
+                Assert.True(panel.SetCom(MeterStand.Link));
+                panel.Click("btnOpenSerial");
+                Assert.Equal("Connected", panel.State);
+                panel.Click("btnOpenSerial");
+
+                Assert.True(panel.Find<ComboBox>("cmbPort").Enabled);
+                Assert.True(panel.Find<Button>("btnRefresh").Enabled);
+                foreach (string box in new[] { "cmbBaud", "cmbCheck", "cmbData", "cmbStop" })
+                    Assert.False(panel.Find<ComboBox>(box).Enabled, box);
+            });
+        }
+
+        // J25, J26: a fresh panel is closed, and a send before the first Connect gives null with
+        // the "Not connected" warning, whose box a timer closes.
+        [Theory]
+        [InlineData("ComControlTransverse")]
+        [InlineData("ComControl")]
+        public void Panel_BeforeConnect_IsClosedAndASendWarnsNotConnected(string kind)
+        {
+            WithPanel(kind, panel =>
+            {
+                Assert.False(panel.IsOpen());
+                var boxes = new List<string>();
+                using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        {
+                            boxes.Add(box.Text);
+                            box.Close();
+                        }
+                    };
+                    timer.Start();
+                    string withCrc = "", rev = "", err = "";
+                    Assert.False(panel.Send(MeterStand.ReadHex, ref withCrc, ref rev, ref err, 300));
+                    Assert.Equal("revError", err);
+                }
+                Assert.Equal(new[] { "Warning" }, boxes);
+            });
+        }
+
         // J25, J26: only preset rates are kept (others set NotInPresetRange), the wanted one is
         // picked, and the Lock form also disables the line settings but not the port box.
         [Theory]

@@ -3,7 +3,8 @@
  * here). Every request is answered by ModbusMeter:
  * - serial: the pty whose path is the first argument (start.sh makes a socat pty pair and links its
  *   far end as METER_SERIAL_LINK); an RTU request ends when the buffered bytes form a request the
- *   meter answers, and unanswered bytes are dropped after a short gap;
+ *   meter answers, and unanswered bytes are dropped after a short gap; a reply goes out a byte at a
+ *   time, about a millisecond apart, as a 9600-baud UART sends it;
  * - TCP on 127.0.0.1:METER_TCP_PORT (default 1502): Modbus TCP frames (six-byte header, no CRC);
  * - UDP on 127.0.0.1:METER_UDP_PORT (default 1503): one RTU frame per datagram, the reply goes
  *   back to the sender's endpoint.
@@ -77,7 +78,11 @@ namespace MeterStub
                     if (reply != null)
                     {
                         buffer.Clear();
-                        port.Write(reply, 0, reply.Length);
+                        for (int i = 0; i < reply.Length; i++)
+                        {
+                            port.Write(reply, i, 1);
+                            Thread.Sleep(1);
+                        }
                     }
                 }
                 catch (Exception ex)

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the BLE meter (the device is not here): the one device that the Windows Runtime
  * stand-in's watchers find and that BluetoothLEDevice connects to. Settings, read from the
- * environment once:
+ * environment (the name once, the address on each use):
  *   BLE_METER_NAME     its advertised name, default "DCM-METER-A1B2C3"; the unlock key is the last
  *                      six characters written twice
  *   BLE_METER_ADDRESS  its Bluetooth address, default "c4:7f:51:01:02:03"
@@ -24,10 +24,10 @@ namespace WindowsRuntimeStub
     internal static class SimulatedMeter
     {
         internal static readonly string Name = Environment.GetEnvironmentVariable("BLE_METER_NAME") ?? "DCM-METER-A1B2C3";
-        internal static readonly string Address = (Environment.GetEnvironmentVariable("BLE_METER_ADDRESS") ?? "c4:7f:51:01:02:03").ToLowerInvariant();
+        internal static string Address => (Environment.GetEnvironmentVariable("BLE_METER_ADDRESS") ?? "c4:7f:51:01:02:03").ToLowerInvariant();
         /// <summary>Windows' form: the host radio's address, '-', the device's address.</summary>
-        internal static readonly string Id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:0a-" + Address;
-        internal static readonly ulong AddressValue = ulong.Parse(Address.Replace(":", ""), NumberStyles.HexNumber);
+        internal static string Id => "BluetoothLE#BluetoothLE00:1a:7d:da:71:0a-" + Address;
+        internal static ulong AddressValue => ulong.Parse(Address.Replace(":", ""), NumberStyles.HexNumber);
         internal const string ModelText = "DCM BLE Meter";
         internal const short SignalStrength = -62;
         internal const int AdvertisingIntervalMs = 100;

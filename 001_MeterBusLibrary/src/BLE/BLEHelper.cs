@@ -162,13 +162,13 @@ namespace BLE
 
         /// <summary>
         /// Turns the numeric address into colon-separated lowercase hex and matches it as a
-        /// substring of each tracked device ID. For 0xA1B2C3D4E5F6, ToString("x") gives
+        /// substring of each tracked device ID. For 0xA1B2C3D4E5F6, ToString("x12") gives
         /// "a1b2c3d4e5f6", and the split after every two characters (but not at the end) joins to
         /// "a1:b2:c3:d4:e5:f6".
         /// </summary>
         private void AdvertisementWatcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
         {
-            string deviceAddress = args.BluetoothAddress.ToString("x");
+            string deviceAddress = args.BluetoothAddress.ToString("x12");
             deviceAddress = string.Join(":", Regex.Split(deviceAddress, "(?<=\\G.{2})(?!$)"));
 
             foreach (string i in newDevices.Keys)
@@ -777,7 +777,7 @@ namespace BLE
 
                             if (status == GattCommunicationStatus.Success)
                             {
-                                ble_Characteristic.ValueChanged -= Characteristic_ValueChanged;
+                                callback_Characteristic.ValueChanged -= Characteristic_ValueChanged;
                                 ble_Characteristic = null;
                                 callback_Characteristic = null;
                             }

@@ -26,13 +26,6 @@ namespace MeterBusLibrary
 
         internal class VariableData : Base
         {
-            public string IdentificationNumber { get; }
-            public string Manufacturer { get; }
-            public byte Version { get; }
-            public MediumFixedData Medium { get; }
-            public byte AccessNumber { get; }
-            public byte Status { get; }
-            public ushort Signature { get; }
             public List<DataRecord> Items { get; } = new List<DataRecord>();
 
             /// <summary>
@@ -43,15 +36,9 @@ namespace MeterBusLibrary
             {
                 using (BinaryReader reader = new BinaryReader(new MemoryStream(data)))
                 {
-                    IdentificationNumber = DataRecord.ReadExactly(reader, 4).BCDToString();
-                    // Three letters of five bits each, 'A' being 1.
-                    ushort man = reader.ReadUInt16();
-                    Manufacturer = new string(new[] { (char)('@' + ((man >> 10) & 0x1F)), (char)('@' + ((man >> 5) & 0x1F)), (char)('@' + (man & 0x1F)) });
-                    Version = reader.ReadByte();
-                    Medium = (MediumFixedData)(reader.ReadByte() & 0x0F);
-                    AccessNumber = reader.ReadByte();
-                    Status = reader.ReadByte();
-                    Signature = reader.ReadUInt16();
+                    // Identification number, manufacturer, version, medium, access number, status
+                    // and signature are not read.
+                    DataRecord.ReadExactly(reader, 12);
 
                     while (reader.BaseStream.Position < reader.BaseStream.Length)
                     {
@@ -81,15 +68,18 @@ namespace MeterBusLibrary
             public DataRecord(byte difByte, BinaryReader reader)
             {
                 DIF dif = new DIF(difByte);
-                // Storage number: the DIF's bit, then four bits per DIFE; tariff: two bits per DIFE.
+                // Storage number: the DIF's bit, then four bits per DIFE; tariff: two bits per DIFE;
+                // sub-unit: one bit per DIFE.
                 long storage = dif.StorageLSB ? 1 : 0;
                 int tariff = 0;
+                int subUnit = 0;
                 bool extension = dif.Extension;
                 for (int i = 0; extension; i++)
                 {
                     DIFE dife = new DIFE(reader.ReadByte());
                     storage |= (long)dife.StorageNumber << (1 + 4 * i);
                     tariff |= dife.Tariff << (2 * i);
+                    subUnit |= dife.Device << i;
                     extension = dife.Extension;
                 }
 
@@ -228,7 +218,9 @@ namespace MeterBusLibrary
                 NormalizedValue.ValueType = (MBus.ValueType)dif.Function;
                 NormalizedValue.Tariff = (MBus.Tariff)tariff;
                 int scale = magnitude;
-                switch (units)
+                // MBusDataModel holds no storage number or sub-unit, so a stored (historic) value or
+                // one of a sub-unit gets no reading, as a record of an unknown unit does.
+                switch (storage == 0 && subUnit == 0 ? units : null)
                 {
                     case UnitsVariableData.ActiveEnergy_Wh:
                         NormalizedValue.item = MBus.ValueItem.ActiveEnergy;

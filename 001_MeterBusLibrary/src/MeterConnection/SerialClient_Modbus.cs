@@ -280,7 +280,7 @@ namespace MeterConnection
 
         /// <summary>
         /// SingleQuery is reset in finally whatever happens. A thrown exception yields an empty
-        /// array, while a ReadData timeout or an unknown baud yields null.
+        /// array, while a ReadData timeout yields null.
         /// </summary>
         public byte[] SendData(byte[] data, ref string errorMsg, int Timeout = 1000)
         {
@@ -339,9 +339,9 @@ namespace MeterConnection
                 DateTime endrevTime = DateTime.MinValue;
 
 
-                // The indexer throws for a baud missing from the table, so ReadData returns null
-                // with the exception message before reading anything.
-                var timeoutperbyte = CBasic.ByteToByteTimeout[(int)baudRate];
+                // A baud rate missing from the table leaves the gap at zero: no gap is known, so
+                // only a reply that passes both checks, or Timeout, ends the frame.
+                CBasic.ByteToByteTimeout.TryGetValue((int)baudRate, out var timeoutperbyte);
 
                 while (true)
                 {
@@ -371,7 +371,7 @@ namespace MeterConnection
 
                     // Reached only when the buffer has not yet passed the checks. With a 20 ms
                     // gap, a partial frame followed by 25 ms of silence is returned as it is.
-                    if ((endrevTime != DateTime.MinValue && (DateTime.Now - endrevTime).TotalMilliseconds > timeoutperbyte))//修改，每个波特率间隔不同
+                    if ((timeoutperbyte > 0 && endrevTime != DateTime.MinValue && (DateTime.Now - endrevTime).TotalMilliseconds > timeoutperbyte))//修改，每个波特率间隔不同
                     {
                         break;
                     }

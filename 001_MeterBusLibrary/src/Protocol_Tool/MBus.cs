@@ -73,7 +73,7 @@ namespace Protocol_Tool
         #region 构建指令 Building instructions
         /// <summary>
         /// Wraps a raw payload into the frame to transmit and is the single exit point of every
-        /// builder below. A null payload sets bufError and an empty or over-256-byte one sets
+        /// builder below. A null payload sets bufError and an empty or over-255-byte one sets
         /// bufLengthError; in both cases, and on any exception, the result is null and errorMsg
         /// holds the reason, so callers must test for null before sending anything.
         /// </summary>
@@ -86,13 +86,13 @@ namespace Protocol_Tool
                     errorMsg = "bufError";
                     return null;
                 }
-                if (buffer.Length == 0 || buffer.Length > 256)
+                if (buffer.Length == 0 || buffer.Length > 255)
                 {
                     errorMsg = "bufLengthError";
                     return null;
                 }
                 // The payload length alone picks the frame shape: one byte is sent bare, exactly
-                // two bytes (command and address) become a short frame, and three to 256 bytes
+                // two bytes (command and address) become a short frame, and three to 255 bytes
                 // become a long frame.
                 switch (buffer.Length)
                 {
@@ -1500,10 +1500,10 @@ namespace Protocol_Tool
                         errorMsg = "revBuffer Error";
                         return null;
                     }
-                    // Received bytes are copied into this 256-byte scratch array at the same
-                    // indices, cursor counting how many have been taken; step later marks where
-                    // the kept bytes start.
-                    byte[] buffer_D2 = new byte[256];
+                    // Received bytes are copied into this scratch array, as long as the received
+                    // buffer, at the same indices, cursor counting how many have been taken; step
+                    // later marks where the kept bytes start.
+                    byte[] buffer_D2 = new byte[buffer.Length];
                     int step = 0;
                     int cursor = 0;
                     int n = 1;

@@ -1435,7 +1435,6 @@ namespace Protocol_Tool
                             }
                             string numberStr = stList[i * 4] + stList[i * 4 + 1] + stList[i * 4 + 2] + stList[i * 4 + 3];
                             float numberFloat = ConvertHexStrReversToFloat(numberStr);
-                            decimal numberDecimal = (decimal)numberFloat;
                             string res = StrHandling.ConvertWithNum.ChangeFloatToRawStr(numberFloat);
                             if (dicAnalysisResult.ContainsKey(stListAnalysis[i]))
                             {

@@ -286,11 +286,11 @@ namespace SYS_Tools
                 {
                     if (float.IsNaN(value) || float.IsInfinity(value))
                         return value.ToString(CultureInfo.InvariantCulture);
-                    string s = value.ToString("R", CultureInfo.InvariantCulture);
+                    string s = "";
                     for (int p = 1; p <= 9; p++)
                     {
                         s = value.ToString("G" + p, CultureInfo.InvariantCulture);
-                        if (float.Parse(s, CultureInfo.InvariantCulture) == value)
+                        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float back) && back == value)
                             break;
                     }
                     int e = s.IndexOf('E');

@@ -588,10 +588,10 @@ namespace SYS_Tools
                 List<string> CollectionCode = new List<string>(msg.Split('#'));
                 string ss = "";
                 ss = CollectionCode[CollectionCode.Count - 1];
-                // Removing the data part leaves the text ending in '#'. If the message ends in
-                // '#', the data part is empty and Replace throws, which the caller catches.
+                // Cutting the data part off the end leaves the text ending in '#'. If the message
+                // ends in '#', the data part is one empty value.
                 // Without any '#', the whole text, time prefix included, is treated as data.
-                msg = msg.Replace(ss, "");
+                msg = msg.Substring(0, msg.Length - ss.Length);
                 List<byte> result = new List<byte>();
                 result.AddRange(Encoding.Default.GetBytes(msg));
                 foreach (string item in ss.Split(','))
@@ -627,8 +627,8 @@ namespace SYS_Tools
                 try
                 {
                     string totalPath = path;
-                    FileStream fs = new FileStream(totalPath, FileMode.Open, FileAccess.Read);
-                    BinaryReader br = new BinaryReader(fs);
+                    using FileStream fs = new FileStream(totalPath, FileMode.Open, FileAccess.Read);
+                    using BinaryReader br = new BinaryReader(fs);
                     List<byte> bytemsg = new List<byte>();
                     // PeekChar returns -1 at the end of the stream, so an empty file skips the
                     // read loop.
@@ -795,12 +795,7 @@ namespace SYS_Tools
                 {
                     str = str.Replace(ss, "");
                     List<byte> dataByte = bytemsg.ToList<byte>();
-                    for (int i = 0; i < str.Length; i++)
-                    {
-                        // Drops one byte per character of the text part, which matches only when
-                        // every text character took one byte in the system code page.
-                        dataByte.RemoveAt(0);
-                    }
+                    dataByte.RemoveRange(0, Encoding.Default.GetByteCount(str));
                     StringBuilder dataSb = new StringBuilder();
                     List<List<byte>> binList = new List<List<byte>>();
                     binList.Add(new List<byte>());

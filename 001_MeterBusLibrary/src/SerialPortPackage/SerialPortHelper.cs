@@ -2,8 +2,9 @@
  * Runs a System.IO.Ports.SerialPort for SerialClient, ComModel and ComControl. The settings are
  * held in properties and copied onto the port by ActionSeted. Open starts a background loop that
  * reads what arrives (Mono never raises SerialPort.DataReceived): bytes that arrive while a waiting
- * send is collecting its reply belong to that send, all others are raised through DataReceived,
- * one chunk per read.
+ * send is collecting its reply belong to that send, all others are gathered and raised through
+ * DataReceived in one piece once the line has been quiet for the baud's gap, as a waiting send ends
+ * its reply.
  */
 using MeterConnection;
 using System;
@@ -40,6 +41,11 @@ namespace SerialPortPackage
         private bool collecting = false;
         private List<byte> revBuffer = new List<byte>();
         private DateTime lastRev = DateTime.MinValue;
+        /// <summary>
+        /// Bytes no waiting send collects, until the line is quiet.
+        /// </summary>
+        private List<byte> pending = new List<byte>();
+        private DateTime lastPending = DateTime.MinValue;
 
         /// <summary>
         /// 将设置应用到串口
@@ -85,6 +91,13 @@ namespace SerialPortPackage
                     int count = port.BytesToRead;
                     if (count == 0)
                     {
+                        CBasic.ByteToByteTimeout.TryGetValue((int)BaudRate, out int byteTimeout);
+                        if (pending.Count > 0 && (DateTime.Now - lastPending).TotalMilliseconds > byteTimeout)
+                        {
+                            List<byte> piece = pending;
+                            pending = new List<byte>();
+                            DataReceived?.Invoke(piece);
+                        }
                         Thread.Sleep(2);
                         continue;
                     }
@@ -101,7 +114,8 @@ namespace SerialPortPackage
                             continue;
                         }
                     }
-                    DataReceived?.Invoke(chunk);
+                    pending.AddRange(chunk);
+                    lastPending = DateTime.Now;
                 }
                 catch (Exception)
                 {

@@ -167,9 +167,8 @@ namespace UniversalFormatting
 
         /// <summary>
         /// Parses a received message by position after splitting on '@'. Fewer than 21 parts sets
-        /// datalengtherror and leaves every field at its empty default. Key is not read from
-        /// position 1 and stays empty. No validation runs here, so callers must call Code01Check;
-        /// errorMsg is left untouched on success.
+        /// datalengtherror and leaves every field at its empty default. No validation runs here, so
+        /// callers must call Code01Check; errorMsg is left untouched on success.
         /// </summary>
         public Code01Model(string mes, ref string errorMsg)
         {
@@ -184,6 +183,7 @@ namespace UniversalFormatting
                 // Position 20 (Data) is the last required field; a message with exactly 21 parts
                 // leaves all extension fields empty.
                 Code = list[0];
+                Key = list[1];
                 RecordID = list[2];
                 RecordName = list[3];
                 RecordType = list[4];

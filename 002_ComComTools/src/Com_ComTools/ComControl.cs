@@ -28,7 +28,7 @@ namespace Com_ComTools
 		{
 			get
 			{
-				return this.comPort.isConnected;
+				return this.comPort != null && this.comPort.isConnected;
 			}
 		}
 
@@ -293,8 +293,8 @@ namespace Com_ComTools
 
 		/// <summary>
 		/// OPEN disables all settings and the refresh button while the link is up; CLOSE re-enables
-		/// them only when Locked is false, so after SetCmbBaudAndLock even the port combo and
-		/// refresh button stay disabled after a disconnect.
+		/// the port combo and the refresh button, and the four format combos only when Locked is
+		/// false, so after SetCmbBaudAndLock the serial format stays fixed.
 		/// </summary>
 		private void ChangeOpenBtn(ComControl.OpenBtnState state)
 		{
@@ -314,14 +314,14 @@ namespace Com_ComTools
 			}
 			if (state == ComControl.OpenBtnState.CLOSE)
 			{
+				this.cmbPort.Enabled = true;
+				this.btnRefresh.Enabled = true;
 				if (!this.Locked)
 				{
-					this.cmbPort.Enabled = true;
 					this.cmbStop.Enabled = true;
 					this.cmbBaud.Enabled = true;
 					this.cmbCheck.Enabled = true;
 					this.cmbData.Enabled = true;
-					this.btnRefresh.Enabled = true;
 				}
 				this.lblSerialStat.Text = "Disconnected";
 				this.lblSerialStat.ForeColor = Color.FromArgb(0, 0, 0);
@@ -331,16 +331,15 @@ namespace Com_ComTools
 		}
 
 		/// <summary>
-		/// Returns null when the link is down, the buffer is null or empty, or any exception
-		/// occurs, including one from a client not yet created; otherwise returns what SendData
-		/// gives back within the timeout.
+		/// Returns null when the link is down or not yet created, the buffer is null or empty, or
+		/// any exception occurs; otherwise returns what SendData gives back within the timeout.
 		/// </summary>
 		public byte[] SendDataByByteCommand(byte[] sendBuf, int timeout = 1000)
 		{
 			byte[] result;
 			try
 			{
-				if (!this.comPort.isConnected)
+				if (this.comPort == null || !this.comPort.isConnected)
 				{
 					MsgShow.Warning("Not connected");
 					result = null;
@@ -419,7 +418,7 @@ namespace Com_ComTools
 					this.cmbBaud.SelectedItem = selected;
 				}
 				// Locked stops ChangeOpenBtn from re-enabling these combos; the port combo stays
-				// usable until a connect.
+				// usable, except while connected.
 				this.Locked = true;
 				this.cmbBaud.Enabled = false;
 				this.cmbCheck.Enabled = false;
@@ -824,8 +823,8 @@ namespace Com_ComTools
 		private bool watchKeepRunning = false;
 
 		/// <summary>
-		/// Set by SetCmbBaudAndLock; while true, ChangeOpenBtn never re-enables the settings
-		/// controls.
+		/// Set by SetCmbBaudAndLock; while true, ChangeOpenBtn never re-enables the four format
+		/// combos.
 		/// </summary>
 		private bool Locked = false;
 

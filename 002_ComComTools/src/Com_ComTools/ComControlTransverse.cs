@@ -90,7 +90,8 @@ namespace Com_ComTools
 
         #region 初始化串口部分
         /// <summary>
-        /// Set by SetCmbBaudAndLock; while true, ChangeOpenBtn(CLOSE) re-enables nothing.
+        /// Set by SetCmbBaudAndLock; while true, ChangeOpenBtn(CLOSE) leaves the four format boxes
+        /// disabled.
         /// </summary>
         private bool Locked = false;
 
@@ -353,14 +354,14 @@ namespace Com_ComTools
             else if (state == OpenBtnState.CLOSE)
             {
                 //串口参数
+                cmbPort.Enabled = true;
+                btnRefresh.Enabled = true;
                 if (Locked == false)
                 {
-                    cmbPort.Enabled = true;
                     cmbStop.Enabled = true;
                     cmbBaud.Enabled = true;
                     cmbCheck.Enabled = true;
                     cmbData.Enabled = true;
-                    btnRefresh.Enabled = true;
                 }
                 //串口打开按钮状态
                 lblSerialStat.Text = "Disconnected";
@@ -382,9 +383,8 @@ namespace Com_ComTools
         {
             try
             {
-                // Before the first open _SerialClient is null, so this throws and the catch shows
-                // ConnectError instead of Not connected.
-                if (!_SerialClient.isConnected)
+                // Before the first open there is no client, which counts as not connected.
+                if (_SerialClient == null || !_SerialClient.isConnected)
                 {
                     MsgShow.Warning("Not connected");
                     return null;
