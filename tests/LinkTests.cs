@@ -159,11 +159,14 @@ namespace MeterBus.Tests
             Assert.False(link.isConnected);
         }
 
-        // J20: 57600 baud, which CBasic's gap table lacks; the reply ends on its checks.
-        [Fact]
-        public void SerialClient_Modbus_At57600_ReadsTheReplyWhole()
+        // J17, J19, J20: 57600 baud, which both serial panels offer; the reply comes back whole.
+        [Theory]
+        [InlineData("SerialClient")]
+        [InlineData("SerialClientNative")]
+        [InlineData("SerialClient_Modbus")]
+        public void SerialLink_At57600_ReadsTheReplyWhole(string kind)
         {
-            IMeterConnection link = SerialLink("SerialClient_Modbus", MeterStand.Link, "57600");
+            IMeterConnection link = SerialLink(kind, MeterStand.Link, "57600");
             string err = "";
             try
             {

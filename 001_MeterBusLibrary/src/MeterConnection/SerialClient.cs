@@ -175,7 +175,7 @@ namespace MeterConnection
                 // settings were applied before the failing parse.
                 SetBase(name, baud, par, dBits, sBits, ref errorMsg);
                 // TryGetValue writes 0 into byteTimeout when the baud rate is not in the table,
-                // e.g. 57600, replacing the field's initial 100; ControlInit then leaves it at 0.
+                // e.g. 56000, replacing the field's initial 100; ControlInit then leaves it at 0.
                 CBasic.ByteToByteTimeout.TryGetValue((int)comPort.BaudRate, out byteTimeout);
                 ControlInit();
             }
