@@ -200,6 +200,28 @@ namespace MeterBus.Tests
             }, lines);
         }
 
+        [Theory]
+        [InlineData("U1,HardwareSerialNumberP1")]
+        [InlineData("U1,HardwareSerialNumberP1,HardwareSerialNumberTotal")]
+        public void J8_AskingForTheHardwareSerialNumberKeepsTheOtherReadings(string param)
+        {
+            string errorMsg = "";
+            Dictionary<string, string> result = MBus.Analysis.AnalysisDataDetail(LongFrame(Reply), param, ref errorMsg);
+            Assert.Equal("230.5", result["U1"]);
+            Assert.Equal("", result["HardwareSerialNumberTotal"]);
+        }
+
+        /// <summary>
+        /// Variable-length binary values (E3, E5) are read lowest byte first and keep their sign.
+        /// </summary>
+        [Fact]
+        public void J8_VariableLengthBinaryValuesReadLowestByteFirst()
+        {
+            string errorMsg = "";
+            List<string> lines = MBus.Analysis.AnalysisRawData(LongFrame(Reply.Substring(0, 44) + " 0D 2B E3 64 FF FF 0D 2B E5 9C 04 00 00 00"), ref errorMsg);
+            Assert.Equal(new[] { "-156", "1180" }, lines.Select(l => l.Split('|')[1]));
+        }
+
         /// <summary>
         /// A stored (historic) value and a sub-unit's value are listed but are not the reading.
         /// </summary>

@@ -83,7 +83,7 @@ namespace MeterBus.Tests
         [Theory]
         [InlineData(false, "01", "04", "0000", "0050", "01 04 00 00 00 50", "")]
         [InlineData(true, "01", "03", "000A", "80", "01 03 00 0A 00 50", "")]
-        [InlineData(true, "01", "03", "000A", "eighty", "01 03 00 0A 00 00", "")]
+        [InlineData(true, "01", "03", "000A", "eighty", "", "指令错误")]
         [InlineData(false, "0G", "04", "0000", "0050", "", "非16进制字符串")]
         [InlineData(false, "01", "4X", "0000", "0050", "", "非16进制字符串")]
         [InlineData(false, "01", "04", "00A0", "0050", "", "指令错误")]
@@ -280,6 +280,15 @@ namespace MeterBus.Tests
         }
 
         [Fact]
+        public void J3_TruncatedReplyTextGivesDataError()
+        {
+            EnsureDefaults();
+            string err = "";
+            Assert.Null(Analysis.AnalysisData("01 04 00 C8 00 06", "01 04 0C 43", ref err));
+            Assert.Equal("DataError", err);
+        }
+
+        [Fact]
         public void J3_AddedTemplateDrivesDecodingAndDuplicatesAreRefused()
         {
             var an = new Analysis
@@ -434,6 +443,7 @@ namespace MeterBus.Tests
         [InlineData("00 00 00 00 00 05 01 04 02 00 2A", "00 2A", "")]
         [InlineData("00 00 00 00 00 03 01 04 02 2A", "", "DataError")]
         [InlineData("00 00 00 00", "", "DataError")]
+        [InlineData("00 00 00 00 00 06 01 04", "", "DataError")]
         public void J5_TcpGetValidDataCutsHeaderAndByteCount(string reply, string expected, string expectedErr)
         {
             string err = "";

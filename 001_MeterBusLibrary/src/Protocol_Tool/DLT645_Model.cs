@@ -28,12 +28,12 @@ namespace Protocol_Tool
         /// <summary>
         /// 帧开始标志，必须为0x68
         /// </summary>
-        public string StartHead { get; set; }
+        public string StartHead { get { return _startHead; } set { _startHead = value; } }
 
         /// <summary>
         /// 控制码，参见方法
         /// </summary>
-        public string ControlCode { get; set; }
+        public string ControlCode { get { return _controlCode; } set { _controlCode = value; } }
 
         /// <summary>
         /// 数据长度
@@ -67,7 +67,7 @@ namespace Protocol_Tool
 
         private List<string> _Addr = new List<string>(6);
 
-        private readonly string _startHead = "68";
+        private string _startHead = "68";
         
         private string _controlCode = "";
 
@@ -92,8 +92,8 @@ namespace Protocol_Tool
         /// <param name="functionType"></param>
         public DLT645_Model(string meteraddr, int data, int dataLength, string functionType)
         {
-            // The setters' bool results are ignored: a failed SetAddr leaves _Addr empty, so
-            // BuildCommand returns null, and a failed SetData leaves _data null.
+            // The setters' bool results are ignored: a failed SetAddr leaves _Addr empty and a
+            // failed SetData leaves _data null, so BuildCommand returns null.
             SetAddr(meteraddr);
             SetData(data, dataLength);
             SetControlCode(functionType);
@@ -106,16 +106,15 @@ namespace Protocol_Tool
         public DLT645_Model() { }
         
         /// <summary>
-        /// Returns null unless _Addr holds exactly six entries, and _data must already be set by
-        /// SetData or _data.Count throws. The length byte is the number of data entries, so a
-        /// 4-byte identifier gives 04, and the checksum covers everything from the first 68 through
-        /// the last data byte.
+        /// Returns null unless _Addr holds exactly six entries and _data has been set by SetData.
+        /// The length byte is the number of data entries, so a 4-byte identifier gives 04, and the
+        /// checksum covers everything from the first 68 through the last data byte.
         /// </summary>
         public byte[] BuildCommand()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(_messageHead);
-            if (_Addr.Count != 6) return null;
+            if (_Addr.Count != 6 || _data == null) return null;
             foreach (string msgbyte in _Addr)
             {
                 sb.Append(msgbyte);

@@ -1451,18 +1451,17 @@ namespace Protocol_Tool
                     #endregion
 
                     #region 必要数据
-                    // When HardwareSerialNumberP1 is in the result, P2 and P3 are read by indexer,
-                    // so they must be present too or a KeyNotFoundException ends the call. Their
-                    // hex strings are concatenated and converted to text as
-                    // HardwareSerialNumberTotal; if that name was itself requested, the key
-                    // already exists and Add throws.
+                    // When HardwareSerialNumberP1 is in the result, P2 and P3 are taken from the
+                    // decoded values, whether requested or not (a missing part counts as empty).
+                    // Their hex strings are concatenated and converted to text as
+                    // HardwareSerialNumberTotal, which also fills that name when it was requested.
                     if (DealWithDataDic.ContainsKey("HardwareSerialNumberP1"))
                     {
                         string HardwareSerialNumberP1 = DealWithDataDic["HardwareSerialNumberP1"];
-                        string HardwareSerialNumberP2 = DealWithDataDic["HardwareSerialNumberP2"];
-                        string HardwareSerialNumberP3 = DealWithDataDic["HardwareSerialNumberP3"];
+                        dataDic.TryGetValue("HardwareSerialNumberP2", out string HardwareSerialNumberP2);
+                        dataDic.TryGetValue("HardwareSerialNumberP3", out string HardwareSerialNumberP3);
 
-                        DealWithDataDic.Add("HardwareSerialNumberTotal", SYS_Tools.DH_Tools.StrHandling.ConvertHexStrToASCII(HardwareSerialNumberP1 + HardwareSerialNumberP2 + HardwareSerialNumberP3));
+                        DealWithDataDic["HardwareSerialNumberTotal"] = SYS_Tools.DH_Tools.StrHandling.ConvertHexStrToASCII(HardwareSerialNumberP1 + HardwareSerialNumberP2 + HardwareSerialNumberP3);
                     }
                     #endregion
                     #region 显示分析数据

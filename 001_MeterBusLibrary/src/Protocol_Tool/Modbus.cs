@@ -630,10 +630,8 @@ namespace Protocol_Tool
             {
                 // Only the register count is converted, from decimal text to a 2-byte hex field,
                 // while the start address must already be 2-byte hex. Text that fails to parse
-                // leaves amount at 0 with no error, so a command asking for zero registers is
-                // built.
-                Int32.TryParse(registerAmount, out int amount);
-                registerAmount = StrHandling.ConvertIntToString_16(amount, 2);
+                // becomes empty and is refused below as a command error.
+                registerAmount = Int32.TryParse(registerAmount, out int amount) ? StrHandling.ConvertIntToString_16(amount, 2) : "";
 
                 if (registerStartAddress.Length == 0 || registerAmount.Length == 0)
                 {
@@ -1037,7 +1035,8 @@ namespace Protocol_Tool
                 {
                     // revStr is split without formatting, so it must already be
                     // single-space-separated hex tokens. A reply shorter than four characters
-                    // returns null with no message.
+                    // returns null with no message; one of fewer than five tokens (header and CRC)
+                    // returns null with DataError.
                     if (revStr.Length < 4)
                     {
                         return null;
@@ -1054,6 +1053,11 @@ namespace Protocol_Tool
                     }
                     int index = _AnalysisCommandList[SendStr];  //获取配置指数
                     //获取返回解析模板、解析指令
+                    if (stList.Count < 5)
+                    {
+                        errorMsg = "DataError";
+                        return null;
+                    }
                     stList.RemoveRange(0, 3);
                     stList.RemoveRange(stList.Count - 2, 2);
                     string dataSpan = String.Join(" ", stList.ToArray());
@@ -1780,15 +1784,14 @@ namespace Protocol_Tool
                         // because TCP frames carry no CRC.
                         rev = StrHandling.FormatCommand_16(rev);
                         List<string> lst = new List<string>(rev.Split(' '));
-                        if (lst.Count < 5)
+                        if (lst.Count < 9)
                         {
                             errorMsg = "DataError";
                             return "";
                         }
                         // Drops nine tokens: the six header bytes plus address, function code and
                         // byte count. For example, 00 00 00 00 00 07 01 03 04 11 22 33 44 gives 11
-                        // 22 33 44. With five to eight tokens, RemoveRange throws, and the catch
-                        // puts the exception text in errorMsg.
+                        // 22 33 44.
                         lst.RemoveRange(0, 9);
                         // At least two data tokens must remain, otherwise DataError is returned.
                         if (lst.Count < 2)

@@ -19,8 +19,9 @@ namespace MeterBusLibrary.Helpers
 
         /// <summary>
         /// An odd-length string gets a leading zero, so "12345" becomes "012345" and packs to
-        /// {0x01, 0x23, 0x45}, which is returned reversed as {0x45, 0x23, 0x01}; any exception,
-        /// such as on null input, returns null.
+        /// {0x01, 0x23, 0x45}, which is returned reversed as {0x45, 0x23, 0x01}. Each pair is read
+        /// as two hex digits, so a letter nibble from BCDToString converts back; any exception,
+        /// such as on null input or a character that is not a hex digit, returns null.
         /// </summary>
         public static byte[] StringToBCD(this string BCDStr)
         {
@@ -35,8 +36,7 @@ namespace MeterBusLibrary.Helpers
                 byte[] bBCDStrAltBytes = new byte[BCDStrAlt.Length / 2];
                 for (int iCount = 0; iCount < (BCDStrAlt.Length / 2); iCount++)
                 {
-                    bBCDStrAltBytes[iCount] =
-                        (byte)((((byte)(BCDStrAlt[iCount * 2] - '0')) << 4) | ((byte)BCDStrAlt[(iCount * 2) + 1] - '0'));
+                    bBCDStrAltBytes[iCount] = Convert.ToByte(BCDStrAlt.Substring(iCount * 2, 2), 16);
                 }
                 // 反序
                 Array.Reverse(bBCDStrAltBytes);

@@ -64,15 +64,17 @@ namespace MeterBusLibrary.Helpers
             }
             else if (lvar >= 0xE0 && lvar <= 0xEF)
             {
-                //Binary number with lvar - E0h bytes, stored highest byte first.
+                //Binary number with lvar - E0h bytes, stored lowest byte first.
                 lvar -= 0xE0;
                 byte[] binaryNumberBytes = source.ReadBytes(lvar);
-                // Zero bytes are prepended to reach the target width, so a 0xE0 length with no
-                // payload returns 0; BitConverter then converts in the machine's byte order.
+                // The sign byte (FF when the highest byte read is negative, else 00) is appended to
+                // reach the target width, so a 0xE0 length with no payload returns 0 and E3 64 FF FF
+                // returns -156; BitConverter then converts in the machine's (little-endian) order.
+                byte sign = (byte)(binaryNumberBytes.LastOrDefault() >= 0x80 ? 0xFF : 0x00);
                 if (lvar <= 1) return (sbyte)(new byte[1 - binaryNumberBytes.Length].Concat(binaryNumberBytes)).ToArray()[0];
-                else if (lvar <= 2) return BitConverter.ToInt16((new byte[2 - binaryNumberBytes.Length].Concat(binaryNumberBytes)).ToArray(), 0);
-                else if (lvar <= 4) return BitConverter.ToInt32((new byte[4 - binaryNumberBytes.Length].Concat(binaryNumberBytes)).ToArray(), 0);
-                else if (lvar <= 8) return BitConverter.ToInt64((new byte[8 - binaryNumberBytes.Length].Concat(binaryNumberBytes)).ToArray(), 0);
+                else if (lvar <= 2) return BitConverter.ToInt16(binaryNumberBytes.Concat(Enumerable.Repeat(sign, 2 - binaryNumberBytes.Length)).ToArray(), 0);
+                else if (lvar <= 4) return BitConverter.ToInt32(binaryNumberBytes.Concat(Enumerable.Repeat(sign, 4 - binaryNumberBytes.Length)).ToArray(), 0);
+                else if (lvar <= 8) return BitConverter.ToInt64(binaryNumberBytes.Concat(Enumerable.Repeat(sign, 8 - binaryNumberBytes.Length)).ToArray(), 0);
                 else throw new OverflowException();
             }
             else if (lvar >= 0xF0 && lvar <= 0xFA)
