@@ -185,6 +185,16 @@ namespace MeterBus.Tests
         }
 
         [Fact]
+        public void J12_Record_IntoAHeldFileLeavesLaterWritesGoing()
+        {
+            using (File.Open(Path.Combine(dir, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                File_Operations.RecordToFile("r1", dir, "\\held.txt");
+                FlushWriter();
+            }
+        }
+
+        [Fact]
         public void J12_BackUpFile_CopiesIntoStampedBackupFile()
         {
             File.WriteAllText(Path.Combine(dir, "cfg.json"), "v1");
@@ -243,6 +253,8 @@ namespace MeterBus.Tests
         [InlineData(@"log\t", false)]
         [InlineData(@"c:\a/b", false)]
         [InlineData(@"c:\a|b", false)]
+        // Fails only at its last character: refused at once, not after endless backtracking.
+        [InlineData(@"c:\aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa/", false)]
         public void J12_IsValidFolderPath(string path, bool valid)
         {
             Assert.Equal(valid, File_Operations.IsValidFolderPath(path));

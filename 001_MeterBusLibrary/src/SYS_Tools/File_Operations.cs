@@ -40,8 +40,9 @@ namespace SYS_Tools
             // Needs a drive letter with a backslash, then any number of name segments made of word
             // characters, CJK characters, whitespace or the listed punctuation, each optionally
             // closed by a backslash. So c:\123\t and c:\ match, while c:123, a relative path or a
-            // name containing / fail. A null argument throws instead of returning false.
-            Regex reg = new Regex(@"^([a-zA-Z]:\\)([-\u4e00-\u9fa5\w\s.()~!@#$%^&()\[\]{}+=]+\\?)*$");
+            // name containing / fail. A null argument throws instead of returning false. Each
+            // segment's name is taken whole, so a path that fails near its end is refused at once.
+            Regex reg = new Regex(@"^([a-zA-Z]:\\)((?>[-\u4e00-\u9fa5\w\s.()~!@#$%^&()\[\]{}+=]+)\\?)*$");
             Match m = reg.Match(val);
             return m.Success;
         }
@@ -264,43 +265,51 @@ namespace SYS_Tools
             private static object LogStrartLocker = new object();
 
             /// <summary>
-            /// Runs without end: it waits for the event, drains the queued entries in order, then
-            /// resets the event and waits again.
+            /// Runs without end: it waits for the event, resets it, drains the queued entries in
+            /// order and waits again. An entry queued during the drain sets the event anew. An
+            /// entry that cannot be written is reported on the console and the next one goes on.
             /// </summary>
             private static void WriteLog()
             {
                 while (true)
                 {
                     _mre.WaitOne();
+                    _mre.Reset();
                     while (_que.Count > 0 && _que.TryDequeue(out FileWriterModel LogModel))
                     {
-                        // Each entry creates its folder if needed and opens, appends to and closes
-                        // its file, so no file handle is kept between entries.
-                        if (!Directory.Exists(LogModel.path))
+                        try
                         {
-                            Directory.CreateDirectory(LogModel.path);
+                            // Each entry creates its folder if needed and opens, appends to and
+                            // closes its file, so no file handle is kept between entries.
+                            if (!Directory.Exists(LogModel.path))
+                            {
+                                Directory.CreateDirectory(LogModel.path);
+                            }
+                            // Example: path D:\log\error and filename \log_x.log give
+                            // D:\log\error\log_x.log; a filename without the leading backslash
+                            // would give D:\log\errorlog_x.log.
+                            string fileWay = LogModel.path + LogModel.filename;
+                            StringBuilder sb1 = new StringBuilder();
+                            if (LogModel.needTime)
+                            {
+                                // The prefix has millisecond precision in the form [yyyyMMdd
+                                // HH:mm:ss:fff], filled with the current local time.
+                                sb1.Append("[" + System.DateTime.Now.ToString("yyyyMMdd HH:mm:ss:fff") + "]");
+                            }
+                            sb1.Append(LogModel.message);
+                            // Encoding.Unicode writes UTF-16 little-endian and puts a byte order
+                            // mark at the start of a new file; StreamReader in the readers below
+                            // detects that mark by default.
+                            using StreamWriter sw = new StreamWriter(fileWay, true, Encoding.Unicode);
+                            sw.WriteLine(sb1.ToString());
+                            sw.Flush();
+                            sw.Close();
                         }
-                        // Example: path D:\log\error and filename \log_x.log give
-                        // D:\log\error\log_x.log; a filename without the leading backslash would
-                        // give D:\log\errorlog_x.log.
-                        string fileWay = LogModel.path + LogModel.filename;
-                        StringBuilder sb1 = new StringBuilder();
-                        if (LogModel.needTime)
+                        catch (Exception er)
                         {
-                            // The prefix has millisecond precision in the form [yyyyMMdd
-                            // HH:mm:ss:fff], filled with the current local time.
-                            sb1.Append("[" + System.DateTime.Now.ToString("yyyyMMdd HH:mm:ss:fff") + "]");
+                            ConsoleControl.CCLog(er.ToString(), false);
                         }
-                        sb1.Append(LogModel.message);
-                        // Encoding.Unicode writes UTF-16 little-endian and puts a byte order mark
-                        // at the start of a new file; StreamReader in the readers below detects
-                        // that mark by default.
-                        StreamWriter sw = new StreamWriter(fileWay, true, Encoding.Unicode);
-                        sw.WriteLine(sb1.ToString());
-                        sw.Flush();
-                        sw.Close();
                     }
-                    _mre.Reset();
                     Thread.Sleep(1);
                 }
             }
