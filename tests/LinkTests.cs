@@ -180,7 +180,8 @@ namespace MeterBus.Tests
         }
 
         // J17, J19, J20: a request the meter does not answer (another address) gives null after the
-        // timeout; SerialClient also gives null when the port is closed.
+        // timeout, also with an earlier reply left unread; SerialClient also gives null when the
+        // port is closed.
         [Theory]
         [InlineData("SerialClient")]
         [InlineData("SerialClientNative")]
@@ -196,6 +197,11 @@ namespace MeterBus.Tests
                 Assert.Null(link.SendData(other, ref err, 300));
                 // The meter still answers after the dropped request.
                 MeterStand.AssertRtuVoltages(link.SendData(MeterStand.ReadRtu, ref err, 1000));
+                // A reply left unread is not read back as the answer to the next command.
+                Assert.True(link.SendDataNoWait(MeterStand.ReadRtu, ref err), err);
+                Thread.Sleep(150);
+                Assert.True(link.SendDataNoWait(other, ref err), err);
+                Assert.Null(link.ReadData(ref err, 300));
             }
             finally
             {
@@ -350,8 +356,7 @@ namespace MeterBus.Tests
             }
         }
 
-        // J21: a port nobody listens on gives false. Connect itself only waits for the attempt to
-        // complete, so a refusal shows in isConnected and the sends.
+        // J21: a port nobody listens on gives false with the refusal's message.
         [Fact]
         public void TCPClient_RefusedPort_GivesFalse()
         {
@@ -382,6 +387,10 @@ namespace MeterBus.Tests
                 Assert.True(client.Connect(ref err), err);
                 Assert.True(client.isConnected);
                 MeterStand.AssertRtuVoltages(client.SendData(MeterStand.ReadRtu, ref err, 1000));
+                // A reply left unread is not the answer to a request the meter does not answer.
+                Assert.True(client.SendDataNoWait(MeterStand.ReadRtu, ref err), err);
+                Thread.Sleep(150);
+                Assert.Null(client.SendData(Modbus.RTU.AddCRC(new byte[] { (byte)(MeterStand.Address + 1), 0x03, 0, 0, 0, 6 }), ref err, 300));
                 Assert.True(client.DisConnect(ref err), err);
                 Assert.False(client.isConnected);
                 Assert.Null(client.SendData(MeterStand.ReadRtu, ref err, 300));

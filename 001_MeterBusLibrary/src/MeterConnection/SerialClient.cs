@@ -121,10 +121,11 @@ namespace MeterConnection
         {
             try
             {
-                // When closing throws, false is returned with the full exception text, stack trace
-                // included, and the watcher flag is left as it was.
-                comPort.Close();
+                // The watcher flag is cleared before closing, so the watcher does not take this
+                // close for a lost port; when closing throws, false is returned with the full
+                // exception text, stack trace included.
                 watchKeepRunning = false;
+                comPort.Close();
                 return true;
             }
             catch (Exception ex)
@@ -296,7 +297,7 @@ namespace MeterConnection
             catch (Exception ex)
             {
                 DH_Tools.ConsoleControl.CCLog(ex.ToString(), false, ConsoleType.Info);
-                return null;
+                throw;
             }
         }
 
@@ -305,9 +306,10 @@ namespace MeterConnection
             try
             {
                 if (sendBuf == null) return false;
-                // Only revTemp is cleared here; revOne is left untouched, so a later ReadData can
-                // still return a chunk that arrived before this write.
+                // revOne is emptied too, so a later ReadData returns no chunk that arrived before
+                // this write.
                 revTemp = null;
+                lock (revOneLocker) revOne = new byte[0];
                 var result = comPort.sendCommandToSerial(sendBuf);
                 return result;
             }
@@ -337,15 +339,15 @@ namespace MeterConnection
                     {
                         break;
                     }
-                    if (revOne != null && revOne.Length > 0)
+                    lock (revOneLocker)
                     {
-                        byte[] rev = new byte[revOne.Length];
-                        Array.Copy(revOne, rev, revOne.Length);
-                        lock (revOneLocker)
+                        if (revOne != null && revOne.Length > 0)
                         {
+                            byte[] rev = new byte[revOne.Length];
+                            Array.Copy(revOne, rev, revOne.Length);
                             revOne = new byte[0];
+                            return rev;
                         }
-                        return rev;
                     }
                     Thread.Sleep(1);
                 }

@@ -214,8 +214,9 @@ namespace MeterConnection
                 {
                     List<byte> buffer = new List<byte>();
                     // Drains what has arrived so far, so a message split across events is raised
-                    // as several chunks.
-                    while (comPort.BytesToRead > 0)
+                    // as several chunks; it stops once SendData sets SingleQuery, leaving the reply
+                    // to ReadData.
+                    while (!SingleQuery && comPort.BytesToRead > 0)
                     {
                         var temp = (byte)comPort.ReadByte();
                         buffer.Add(temp);

@@ -28,6 +28,9 @@ namespace MeterConnection
             }
             catch (Exception ex)
             {
+                // A socket that never connected or was reset makes Shutdown throw; it is still
+                // closed.
+                socket?.Close();
                 errorMsg = ex.Message;
                 return false;
             }
@@ -44,14 +47,17 @@ namespace MeterConnection
         {
             try
             {
+                // A socket from an earlier Connect is closed before it is replaced.
+                socket?.Close();
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 var t = socket.BeginConnect(IP, Port, null, null);
                 // WaitOne returns after timeOut ms or as soon as the attempt completes; an
-                // attempt still pending at that point is reported as ConnectError, and a refused
-                // one throws in EndConnect and is reported by the catch.
+                // attempt still pending at that point is closed and reported as ConnectError, and a
+                // refused one throws in EndConnect and is reported by the catch.
                 t.AsyncWaitHandle.WaitOne(timeOut, true);
                 if (!t.IsCompleted)
                 {
+                    socket.Close();
                     errorMsg = "ConnectError";
                     return false;
                 }

@@ -100,9 +100,11 @@ namespace MeterConnection
         {
             try
             {
-                // A new socket is created on every call. The broadcast option lets Send target a
-                // broadcast address, and ExclusiveAddressUse false allows the local address to be
-                // shared with other sockets.
+                // A new socket is created on every call, and the previous one is disposed so its
+                // listener ends. The broadcast option lets Send target a broadcast address, and
+                // ExclusiveAddressUse false allows the local address to be shared with other
+                // sockets.
+                udpClient?.Dispose();
                 udpClient = new UdpClient();
                 udpClient.Client.SetSocketOption(
                          SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
@@ -182,7 +184,9 @@ namespace MeterConnection
                     errorMsg = "Data Null";
                     return false;
                 }
-                // Every datagram is addressed to the IP and Port given to the constructor.
+                // Every datagram is addressed to the IP and Port given to the constructor. The
+                // slot is emptied first, so no datagram that came before this send is its reply.
+                lock (revOneLocker) revOne = new byte[0];
                 udpClient.Send(data, data.Length, new IPEndPoint(IP, Port));
                 return true;
             }
@@ -209,16 +213,16 @@ namespace MeterConnection
                     {
                         break;
                     }
-                    if (revOne != null && revOne.Length > 0)
+                    lock (revOneLocker)
                     {
-                        DH_Tools.ConsoleControl.CCLog("rev2", false, DH_Tools.ConsoleType.Info);
-                        byte[] rev = new byte[revOne.Length];
-                        Array.Copy(revOne, rev, revOne.Length);
-                        lock (revOneLocker)
+                        if (revOne != null && revOne.Length > 0)
                         {
+                            DH_Tools.ConsoleControl.CCLog("rev2", false, DH_Tools.ConsoleType.Info);
+                            byte[] rev = new byte[revOne.Length];
+                            Array.Copy(revOne, rev, revOne.Length);
                             revOne = new byte[0];
+                            return rev;
                         }
-                        return rev;
                     }
                     Thread.Sleep(2);
                 }
@@ -238,7 +242,7 @@ namespace MeterConnection
             while (true)
             {
                 // The flag is checked only between datagrams, so a loop blocked in Receive ends
-                // only when Receive returns or throws a SocketException.
+                // only when Receive returns or throws a SocketException other than a reset.
                 if (listen == false)
                 {
                     return;
@@ -255,8 +259,11 @@ namespace MeterConnection
                         Array.Copy(receivedBytes.ToList().ToArray(), revOne, receivedBytes.ToList().ToArray().Length);
                     }
                 }
-                catch (SocketException)
+                catch (SocketException ex)
                 {
+                    // A reset reported for an earlier send to a port with no listener leaves the
+                    // socket usable, so the loop goes on.
+                    if (ex.SocketErrorCode == SocketError.ConnectionReset) continue;
                     // 当接收数据的 UDP 客户端断开连接时，将抛出 SocketException
                     // 连接已关闭，退出循环
                     return;
