@@ -63,6 +63,30 @@ namespace MeterBus.Tests
             });
         }
 
+        private sealed class Marked : PanelEx
+        {
+            protected override void OnPaint(PaintEventArgs e)
+            {
+                base.OnPaint(e);
+                e.Graphics.FillRectangle(Brushes.Blue, 10, 5, 5, 5);
+            }
+        }
+
+        // A subclass still draws with the paint Graphics after the border is painted.
+        [Fact]
+        public void J27_PanelLeavesThePaintGraphicsUsable()
+        {
+            OnUiThread(() =>
+            {
+                using (var panel = new Marked { Size = new Size(40, 20), BorderSide = ToolStripStatusLabelBorderSides.Top })
+                using (var bmp = new Bitmap(40, 20))
+                {
+                    panel.DrawToBitmap(bmp, new Rectangle(0, 0, 40, 20));
+                    Assert.Equal(Color.Blue.ToArgb(), bmp.GetPixel(12, 7).ToArgb());
+                }
+            });
+        }
+
         // ---------------------------------------------------------------- J28
 
         private sealed class Probe : TreeViewEx

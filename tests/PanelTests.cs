@@ -68,7 +68,7 @@ namespace MeterBus.Tests
                         finally
                         {
                             // A port left open would hold the shared line.
-                            if (panel.State == "Connected") panel.Click("btnOpenSerial");
+                            if (!panel.Control.IsDisposed && panel.State == "Connected") panel.Click("btnOpenSerial");
                             form.Close();
                         }
                     }
@@ -82,6 +82,26 @@ namespace MeterBus.Tests
             thread.Start();
             Assert.True(thread.Join(30000), "the panel test hung");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>Runs act while a timer closes each message box; gives back their titles.</summary>
+        private static List<string> ClosingBoxes(Action act)
+        {
+            var boxes = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        boxes.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                act();
+            }
+            return boxes;
         }
 
         // J25, J26: list, pick, connect, send Modbus, disconnect, refresh.
@@ -153,23 +173,44 @@ namespace MeterBus.Tests
             WithPanel(kind, panel =>
             {
                 Assert.False(panel.IsOpen());
-                var boxes = new List<string>();
-                using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
-                {
-                    timer.Tick += (s, e) =>
-                    {
-                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                        {
-                            boxes.Add(box.Text);
-                            box.Close();
-                        }
-                    };
-                    timer.Start();
-                    string withCrc = "", rev = "", err = "";
-                    Assert.False(panel.Send(MeterStand.ReadHex, ref withCrc, ref rev, ref err, 300));
-                    Assert.Equal("revError", err);
-                }
+                string withCrc = "", rev = "", err = "";
+                var boxes = ClosingBoxes(() => Assert.False(panel.Send(MeterStand.ReadHex, ref withCrc, ref rev, ref err, 300)));
+                Assert.Equal("revError", err);
                 Assert.Equal(new[] { "Warning" }, boxes);
+            });
+        }
+
+        // J25, J26: a port that does not open leaves the panel disconnected, with one error box.
+        [Theory]
+        [InlineData("ComControlTransverse")]
+        [InlineData("ComControl")]
+        public void Panel_ConnectToAPortThatDoesNotOpen_StaysDisconnected(string kind)
+        {
+            WithPanel(kind, panel =>
+            {
+                panel.Init();
+                ComboBox ports = panel.Find<ComboBox>("cmbPort");
+                ports.SelectedIndex = ports.Items.Add("/dev/ttyUSB_nothere");
+                var boxes = ClosingBoxes(() => panel.Click("btnOpenSerial"));
+                Assert.Equal("Disconnected", panel.State);
+                Assert.Equal(new[] { "Error" }, boxes);
+            });
+        }
+
+        // J25, J26: disposing a connected panel closes its port.
+        [Theory]
+        [InlineData("ComControlTransverse")]
+        [InlineData("ComControl")]
+        public void Panel_DisposedWhileConnected_ClosesThePort(string kind)
+        {
+            WithPanel(kind, panel =>
+            {
+                panel.Init();
+                Assert.True(panel.SetCom(MeterStand.Link));
+                panel.Click("btnOpenSerial");
+                Assert.True(panel.IsOpen());
+                panel.Control.Dispose();
+                Assert.False(panel.IsOpen());
             });
         }
 

@@ -104,7 +104,9 @@ namespace Com_ComTools
 					}
 					else
 					{
+						this.watchKeepRunning = true;
 						this.watchThread = new Thread(new ThreadStart(this.WatchPortState));
+						this.watchThread.IsBackground = true;
 						this.watchThread.Start();
 					}
 				}
@@ -117,6 +119,10 @@ namespace Com_ComTools
 					{
 						this.ChangeOpenBtn(ComControl.OpenBtnState.OPEN);
 					}
+					else
+					{
+						return;
+					}
 					if (this.watchThread != null)
 					{
 						// Clearing the flag and waiting 20 ms gives an earlier watcher time to
@@ -124,6 +130,7 @@ namespace Com_ComTools
 						this.watchKeepRunning = false;
 						Thread.Sleep(20);
 					}
+					this.watchKeepRunning = true;
 					this.watchThread = new Thread(new ThreadStart(this.WatchPortState));
 					this.watchThread.IsBackground = true;
 					this.watchThread.Start();
@@ -137,14 +144,13 @@ namespace Com_ComTools
 		}
 
 		/// <summary>
-		/// Runs on a worker thread: it sets the run flag, then polls IsOpen every 10 ms until the
-		/// flag is cleared, which exits silently, or the port reports closed. The flag is checked
+		/// Runs on a worker thread, started with the run flag set: it polls IsOpen every 10 ms until
+		/// the flag is cleared, which exits silently, or the port reports closed. The flag is checked
 		/// again after the loop so a user disconnect that clears it in the meantime is not
 		/// reported; UI changes go through Invoke because the controls belong to the UI thread.
 		/// </summary>
 		private void WatchPortState()
 		{
-			this.watchKeepRunning = true;
 			for (;;)
 			{
 				if (!this.watchKeepRunning)
@@ -239,7 +245,10 @@ namespace Com_ComTools
 					{
 						this.comPort.DataReceived += this.uartPort_DataReceived;
 					}
-					this.comPort.Connect(ref text2, 1000);
+					if (!this.comPort.Connect(ref text2, 1000))
+					{
+						throw new Exception(text2);
+					}
 					if (this.OpenCom != null)
 					{
 						this.OpenCom(this.cmbPort.SelectedItem.ToString());
@@ -364,8 +373,8 @@ namespace Com_ComTools
 		}
 
 		/// <summary>
-		/// Selects the port only if it is already listed; an unknown name is ignored and the result
-		/// is still true.
+		/// Selects the port only if it is already listed; an unknown name selects nothing and gives
+		/// false.
 		/// </summary>
 		public bool SetCom(string comstr)
 		{
@@ -373,7 +382,7 @@ namespace Com_ComTools
 			{
 				this.cmbPort.SelectedItem = comstr;
 			}
-			return true;
+			return this.cmbPort.Items.Contains(comstr);
 		}
 
 		/// <summary>
@@ -628,6 +637,13 @@ namespace Com_ComTools
 
 		protected override void Dispose(bool disposing)
 		{
+			// The watcher is stopped before the port closes, so the close is not reported as a drop.
+			if (disposing && this.comPort != null)
+			{
+				this.watchKeepRunning = false;
+				string text = "";
+				this.comPort.DisConnect(ref text);
+			}
 			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
@@ -817,8 +833,8 @@ namespace Com_ComTools
 		private SerialClient comPort;
 
 		/// <summary>
-		/// Cleared by OpenCloseCom to make WatchPortState exit quietly; each new watcher sets it
-		/// back to true.
+		/// Cleared by OpenCloseCom to make WatchPortState exit quietly; set back to true just before
+		/// each new watcher starts.
 		/// </summary>
 		private bool watchKeepRunning = false;
 

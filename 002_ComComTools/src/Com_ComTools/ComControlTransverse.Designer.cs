@@ -13,6 +13,13 @@ namespace Com_ComTools
         /// <param name="disposing">如果应释放托管资源，为 true；否则为 false。</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing && _SerialClient != null)
+            {
+                // 先停监视线程再关闭串口，关闭不会被当作断线
+                watchKeepRunning = false;
+                string err = "";
+                _SerialClient.DisConnect(ref err);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

@@ -68,7 +68,7 @@ namespace Com_ComTools
         /// </summary>
         private SerialClientNative _SerialClient = null;
         /// <summary>
-        /// Shared by every watcher thread; a watcher sets it to true when it starts, and the loop
+        /// Shared by every watcher thread; set to true just before a watcher starts, and the loop
         /// ends once it reads false.
         /// </summary>
         private bool watchKeepRunning = false;
@@ -162,20 +162,25 @@ namespace Com_ComTools
                     }
                     // Reached only when CloseComPort returned false, so the link is still up and
                     // monitoring resumes.
+                    watchKeepRunning = true;
                     watchThread = new Thread(WatchPortState);
+                    watchThread.IsBackground = true;
                     watchThread.Start();
                 }
                 else
                 {
                     // Resets the look first so a failed open leaves the settings editable.
                     ChangeOpenBtn(OpenBtnState.CLOSE);
-                    if (OpenComPort()) ChangeOpenBtn(OpenBtnState.OPEN);
+                    if (OpenComPort()) ChangeOpenBtn(OpenBtnState.OPEN); else return;
                     if (watchThread != null)
                     {
+                        // Waiting 20 ms gives an earlier watcher time to leave its loop before a
+                        // new one starts.
                         watchKeepRunning = false;
+                        Thread.Sleep(20);
                     }
-                    // Starts whether or not the open succeeded; after a failure IsOpen is false at
-                    // once, so the watcher shows the disconnect warning and resets the controls.
+                    // Starts only after a successful open, so the watcher reports only a real drop.
+                    watchKeepRunning = true;
                     watchThread = new Thread(WatchPortState);
                     // A background thread does not keep the process alive after the main form
                     // closes.
@@ -193,9 +198,6 @@ namespace Com_ComTools
 
         private void WatchPortState()
         {
-            // Setting the flag here rather than in the caller means a stop request made before
-            // this line runs is overwritten.
-            watchKeepRunning = true;
             while (true)
             {
                 if (!watchKeepRunning) return;
@@ -272,9 +274,9 @@ namespace Com_ComTools
                     //将DataReceived事件载入的方法直接给串口对象
                     _SerialClient.DataReceived += DataReceived;
                 }
-                // Waits up to 1000 ms; what Connect reports in err is not looked at, so only an
-                // exception reports failure.
-                _SerialClient.Connect(ref err, 1000);
+                // Waits up to 1000 ms; a port that does not open fails as an exception does, with
+                // the message Connect reports in err.
+                if (!_SerialClient.Connect(ref err, 1000)) throw new Exception(err);
                 if (OpenCom != null)
                 {
                     // SelectedItem is non-null here because chkComPortParam already required an
@@ -416,12 +418,12 @@ namespace Com_ComTools
         /// <returns></returns>
         public bool SetCom(string comstr)
         {
-            // A name not in the list is silently ignored and the method still returns true.
+            // A name not in the list selects nothing and returns false.
             if (cmbPort.Items.Contains(comstr))
             {
                 cmbPort.SelectedItem = comstr;
             }
-            return true;
+            return cmbPort.Items.Contains(comstr);
         }
 
         /// <summary>

@@ -111,7 +111,8 @@ namespace LORDELIX.UserControl
 			{
 				return;
 			}
-			using (Graphics g = e.Graphics)
+			// The paint event owns its Graphics, so it is used here but not disposed.
+			Graphics g = e.Graphics;
 			{
 				if (this.BorderIsSingleMode)
 				{
