@@ -80,6 +80,22 @@ namespace MeterBus.Tests
         }
 
         [Fact]
+        public void J23_DevicesList_CanBeReadWhileTheWatcherAddsTheMeter()
+        {
+            var helper = new BLEHelper();
+            var done = new ManualResetEventSlim();
+            Exception error = null;
+            var reader = new Thread(() => { try { while (!done.IsSet) { var list = helper.DevicesList; } } catch (Exception e) { error = e; } });
+            reader.Start();
+            // Each start has the watcher add the meter on another thread.
+            for (int i = 0; i < 300 && error == null; i++) { helper.StartBleDeviceWatcher(); Thread.Sleep(2); }
+            done.Set();
+            reader.Join();
+            helper.StopBleDeviceWatcher();
+            Assert.Null(error);
+        }
+
+        [Fact]
         public void J23_SearchBLEDCM_FindsAMeterWhoseAddressStartsWithZero()
         {
             string saved = Environment.GetEnvironmentVariable("BLE_METER_ADDRESS");
@@ -206,7 +222,31 @@ namespace MeterBus.Tests
             string errorMsg = "";
 
             Assert.False(model.GetCharacteristic("4660", ref errorMsg));
-            Assert.Equal("", errorMsg);
+            Assert.Equal("GetCharacteristicError", errorMsg);
+            // A send by names fails there too.
+            Assert.False(model.SendData(new byte[] { 1 }, ref errorMsg, "4660", "2"));
+            model.DisConnect(ref errorMsg);
+        }
+
+        [Fact]
+        public void J24_BLEModel_WritesTheMeterRefusesAreFailures()
+        {
+            var model = OpenModel();
+            string errorMsg = "";
+            Assert.True(model.HookNotify("65472", "65474", ref errorMsg), errorMsg);
+            Environment.SetEnvironmentVariable("BLE_METER_REFUSES_WRITES", "1");
+            try
+            {
+                // Notifications off, notifications on, a value.
+                Assert.False(model.UnhookNotify(ref errorMsg));
+                Assert.False(model.HookNotify("65472", "65474", ref errorMsg));
+                Assert.False(model.SendData(new byte[] { 1 }, ref errorMsg, "65472", "65473"));
+                Assert.Equal("ProtocolError", errorMsg);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BLE_METER_REFUSES_WRITES", null);
+            }
             model.DisConnect(ref errorMsg);
         }
 

@@ -3,7 +3,8 @@
  * API, as the BLE code uses it. Services and characteristics belong to one BluetoothLEDevice
  * object for the simulated meter (SimulatedMeter.cs builds them); once that object is disposed
  * their calls throw ObjectDisposedException. A characteristic notifies only while its client
- * configuration descriptor is set to Notify or Indicate.
+ * configuration descriptor is set to Notify or Indicate. A write the meter refuses
+ * (SimulatedMeter.RefusesWrites) is answered with ProtocolError and changes nothing.
  */
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Storage.Streams;
+using WindowsRuntimeStub;
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
@@ -18,6 +20,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         Success = 0,
         Unreachable = 1,
+        ProtocolError = 2,
         AccessDenied = 3,
     }
 
@@ -92,6 +95,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattReadResult
     {
+        /// <summary>The meter answers every read.</summary>
+        public GattCommunicationStatus Status { get; private set; } = GattCommunicationStatus.Success;
         public IBuffer Value { get; private set; }
 
         internal GattReadResult(IBuffer value)
@@ -100,11 +105,13 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         }
     }
 
-    /// <summary>The BLE code does not look into a write's result.</summary>
     public sealed class GattWriteResult
     {
-        internal GattWriteResult()
+        public GattCommunicationStatus Status { get; private set; }
+
+        internal GattWriteResult(GattCommunicationStatus status)
         {
+            Status = status;
         }
     }
 
@@ -189,14 +196,16 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public IAsyncOperation<GattWriteResult> WriteValueWithResultAsync(IBuffer value)
         {
             CheckLink();
+            if (SimulatedMeter.RefusesWrites) return AsyncOperation<GattWriteResult>.Done(new GattWriteResult(GattCommunicationStatus.ProtocolError));
             byte[] data = (byte[])((ByteBuffer)value).Bytes.Clone();
             write?.Invoke(data);
-            return AsyncOperation<GattWriteResult>.Done(new GattWriteResult());
+            return AsyncOperation<GattWriteResult>.Done(new GattWriteResult(GattCommunicationStatus.Success));
         }
 
         public IAsyncOperation<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
         {
             CheckLink();
+            if (SimulatedMeter.RefusesWrites) return AsyncOperation<GattCommunicationStatus>.Done(GattCommunicationStatus.ProtocolError);
             configuration = clientCharacteristicConfigurationDescriptorValue;
             return AsyncOperation<GattCommunicationStatus>.Done(GattCommunicationStatus.Success);
         }

@@ -1,10 +1,13 @@
 /*
  * Stand-in for the BLE meter (the device is not here): the one device that the Windows Runtime
  * stand-in's watchers find and that BluetoothLEDevice connects to. Settings, read from the
- * environment (the name once, the address on each use):
+ * environment (the name once, the others on each use):
  *   BLE_METER_NAME     its advertised name, default "DCM-METER-A1B2C3"; the unlock key is the last
  *                      six characters written twice
  *   BLE_METER_ADDRESS  its Bluetooth address, default "c4:7f:51:01:02:03"
+ *   BLE_METER_REFUSES_WRITES  set to 1, the meter refuses every write, of a value or of a
+ *                      notification setting, with a protocol error, as a meter that wants the host
+ *                      paired first does
  * GATT table:
  *   0x180A device information: 0x2A24 (read) the model text
  *   0xFFC0 unlock: 0xFFC1 (write); 0xFFC2 (notify) 00 when the key was written, 01 otherwise
@@ -28,6 +31,7 @@ namespace WindowsRuntimeStub
         /// <summary>Windows' form: the host radio's address, '-', the device's address.</summary>
         internal static string Id => "BluetoothLE#BluetoothLE00:1a:7d:da:71:0a-" + Address;
         internal static ulong AddressValue => ulong.Parse(Address.Replace(":", ""), NumberStyles.HexNumber);
+        internal static bool RefusesWrites => Environment.GetEnvironmentVariable("BLE_METER_REFUSES_WRITES") == "1";
         internal const string ModelText = "DCM BLE Meter";
         internal const short SignalStrength = -62;
         internal const int AdvertisingIntervalMs = 100;

@@ -9,6 +9,7 @@
  * time.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -30,13 +31,15 @@ namespace BLE
         /// <summary>
         /// Raw watcher entries, holding only devices that arrived with a non-empty name and have
         /// not been removed since; Updated and Removed events are acted on only for IDs found here.
+        /// Both dictionaries are concurrent: watcher events, advertisements and DevicesList use
+        /// them from different threads.
         /// </summary>
-        private Dictionary<string, DeviceInformation> devices { get; set; } = new Dictionary<string, DeviceInformation>();
+        private ConcurrentDictionary<string, DeviceInformation> devices { get; set; } = new ConcurrentDictionary<string, DeviceInformation>();
         /// <summary>
         /// One model per device ID ever accepted by Added; entries are never deleted, only flagged
         /// not alive, so a device that comes back reuses its model.
         /// </summary>
-        private Dictionary<string, BLEInfoModel> newDevices { get; set; } = new Dictionary<string, BLEInfoModel>();
+        private ConcurrentDictionary<string, BLEInfoModel> newDevices { get; set; } = new ConcurrentDictionary<string, BLEInfoModel>();
         /// <summary>
         /// Returns a new dictionary of copies, so callers can keep or change it without touching
         /// the tracked models. A device is listed only when alive and holding a strength from an
@@ -69,9 +72,9 @@ namespace BLE
             get
             {
                 Dictionary<string, string> tempStrings = new Dictionary<string, string>();
-                foreach (string i in devices.Keys)
+                foreach (KeyValuePair<string, DeviceInformation> i in devices)
                 {
-                    tempStrings.Add(i, devices[i].Name);
+                    tempStrings.Add(i.Key, i.Value.Name);
                 }
                 return tempStrings;
             }
@@ -85,14 +88,14 @@ namespace BLE
         DeviceWatcher deviceWatcher;
         /// <summary>
         /// Creates and starts a new device watcher and advertisement watcher. Calling it again
-        /// replaces both dictionaries, and events still coming from an earlier device watcher are
-        /// then dropped by the sender checks in the handlers. Any exception during setup is
-        /// swallowed, so a failure leaves the watchers only partly started with nothing reported.
+        /// first stops the earlier watchers, then replaces both dictionaries. An exception during
+        /// setup, such as a radio that is not available, is passed on to the caller.
         /// </summary>
         public void StartBleDeviceWatcher()
         {
             try
             {
+                StopBleDeviceWatcher();
                 // Extra properties the watcher fetches with each association endpoint.
                 string[] requestedProperties = {
                 "System.Devices.Aep.DeviceAddress",
@@ -107,8 +110,8 @@ namespace BLE
                     DeviceInformationKind.AssociationEndpoint);
                 // Both dictionaries are reset before the handlers are attached, so the first Added
                 // events land in empty dictionaries.
-                devices = new Dictionary<string, DeviceInformation>();
-                newDevices = new Dictionary<string, BLEInfoModel>();
+                devices = new ConcurrentDictionary<string, DeviceInformation>();
+                newDevices = new ConcurrentDictionary<string, BLEInfoModel>();
                 deviceWatcher.Added += DeviceWatcher_Added;
                 deviceWatcher.Updated += DeviceWatcher_Updated;
                 deviceWatcher.Removed += DeviceWatcher_Removed;
@@ -124,6 +127,7 @@ namespace BLE
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -201,7 +205,7 @@ namespace BLE
                             return;
                         }
 
-                        devices.Add(deviceInfo.Id, deviceInfo);
+                        devices.TryAdd(deviceInfo.Id, deviceInfo);
 
                         BLEInfoModel newModel = new BLEInfoModel();
 
@@ -209,7 +213,7 @@ namespace BLE
                         // replaced.
                         if (!newDevices.ContainsKey(deviceInfo.Id))
                         {
-                            newDevices.Add(deviceInfo.Id, newModel);
+                            newDevices.TryAdd(deviceInfo.Id, newModel);
                         }
                         // Fills ID, name and short ID, resets RSSI to int.MinValue and marks the
                         // device alive, so it stays out of DevicesList until an advertisement
@@ -266,7 +270,7 @@ namespace BLE
                             // The watcher entry is dropped but the model is kept, flagged not
                             // alive with no strength, so DevicesList leaves it out and a later
                             // Added reuses it.
-                            devices.Remove(deviceInfoUpdate.Id);
+                            devices.TryRemove(deviceInfoUpdate.Id, out _);
                             newDevices[temp].UpdateInfo(null, int.MinValue, true);
                         }
                     }
@@ -352,9 +356,9 @@ namespace BLE
             /// <summary>
             /// Retries on a pool thread until a device object is obtained (and, for unpaired
             /// devices, its services can be listed), while the caller blocks for at most timeOut
-            /// milliseconds. It returns null with "TimeOut" when the wait runs out, and null with
-            /// errorMsg unchanged when the task throws, because task.Result rethrows into the
-            /// catch.
+            /// milliseconds. It returns null with "TimeOut" when the wait runs out, which also ends
+            /// the retries, and null with the cause in errorMsg when the task throws, because
+            /// task.Result rethrows into the catch.
             /// </summary>
             public static BLEHelper.BLEModel GetModelByID(string id, ref string errorMsg, int timeOut = 15000)
             {
@@ -375,7 +379,11 @@ namespace BLE
                             if (!ble_Device.DeviceInformation.Pairing.IsPaired)
                             {
                                 GattDeviceServicesResult gattDeviceServicesResult = ble_Device.GetGattServicesAsync().AsTask().Result;
-                                if (gattDeviceServicesResult.Status != GattCommunicationStatus.Success) continue;
+                                if (gattDeviceServicesResult.Status != GattCommunicationStatus.Success)
+                                {
+                                    ble_Device.Dispose();
+                                    continue;
+                                }
                             }
 
                             BLEModel bleDevice = new BLEModel();
@@ -401,13 +409,15 @@ namespace BLE
                     }
                     else
                     {
+                        keepRun = false;
                         errorMsg = "TimeOut";
                         return null;
                     }
 
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    errorMsg = e.GetBaseException().Message;
                     return null;
                 }
 
@@ -469,9 +479,9 @@ namespace BLE
 
             /// <summary>
             /// Selects a service by its BLE_Info name, requests access and loads its
-            /// characteristics uncached, all within a 3000 ms wait. It returns false with errorMsg
-            /// untouched when no service matches, access is refused or discovery fails; only a
-            /// timeout writes "TimeOut".
+            /// characteristics uncached, all within a 3000 ms wait. It returns false with
+            /// "GetCharacteristicError" in errorMsg when no service matches, access is refused,
+            /// discovery fails or the service has no characteristics, and "TimeOut" on a timeout.
             /// </summary>
             public bool GetCharacteristic(string serviceName, ref string errorMsg)
             {
@@ -510,9 +520,8 @@ namespace BLE
                                 characteristics = result.Characteristics;
                                 ble_Characteristics = characteristics;
 
-                                // Names are appended to CharacteristicsNameList without clearing
-                                // it first, so the Count test also counts names added by earlier
-                                // calls.
+                                // CharacteristicsNameList holds the names of this service only.
+                                CharacteristicsNameList.Clear();
                                 foreach (GattCharacteristic characteristic in characteristics)
                                 {
                                     string characteristicName = BLE_Info.GetCharacteristicName(characteristic);
@@ -529,6 +538,7 @@ namespace BLE
                     int index = Task.WaitAny(new Task[] { task }, 3000);
                     if (index == 0)
                     {
+                        if (!task.Result) errorMsg = "GetCharacteristicError";
                         return task.Result;
                     }
                     else
@@ -537,8 +547,9 @@ namespace BLE
                         return false;
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    errorMsg = e.GetBaseException().Message;
                     return false;
                 }
 
@@ -594,6 +605,7 @@ namespace BLE
                         if (properties.HasFlag(GattCharacteristicProperties.Read))
                         {
                             GattReadResult gattReadResult = ble_Characteristic.ReadValueAsync(BluetoothCacheMode.Uncached).AsTask().Result;
+                            if (gattReadResult.Status != GattCommunicationStatus.Success) return gattReadResult.Status.ToString();
                             ble_result = gattReadResult.Value;
 
                             string converted = "";
@@ -716,15 +728,14 @@ namespace BLE
                             
                             // Register for indications if that is enabled
                             status = callback_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue).AsTask().Result;
-                            // The handler is attached only when the descriptor write succeeds, but
-                            // the task returns an empty error either way, so the method returns
-                            // true once the write has been answered.
+                            // The handler is attached only when the descriptor write succeeds;
+                            // otherwise the status, such as "ProtocolError", is the error.
                             if (status == GattCommunicationStatus.Success)
                             {
                                 ble_Characteristic.ValueChanged += Characteristic_ValueChanged;
 
                             }
-                            return "";
+                            return status == GattCommunicationStatus.Success ? "" : status.ToString();
                         }
                         else
                         {
@@ -761,7 +772,7 @@ namespace BLE
                 // Writes None to the configuration descriptor of the hooked characteristic and, on
                 // success, detaches the handler and clears both characteristic fields. With no
                 // hook it returns false with "Not Hook"; when the write does not succeed the
-                // fields stay set and the method still returns true.
+                // fields stay set and it returns false with the status as the error.
                 try
                 {
                     Task<string> task = Task.Run(() =>
@@ -781,7 +792,7 @@ namespace BLE
                                 ble_Characteristic = null;
                                 callback_Characteristic = null;
                             }
-                            return "";
+                            return status == GattCommunicationStatus.Success ? "" : status.ToString();
                         }
                         else
                         {
@@ -844,10 +855,10 @@ namespace BLE
 
 
                         if (ble_Characteristic == null) return "CharacteristicError";
-                        // The write result is not inspected; completing the call within 3000 ms
-                        // counts as success.
+                        // A write the device does not accept gives its status, such as
+                        // "ProtocolError", as the error.
                         GattWriteResult result = ble_Characteristic.WriteValueWithResultAsync(data.AsBuffer()).AsTask().Result;
-                        return "";
+                        return result.Status == GattCommunicationStatus.Success ? "" : result.Status.ToString();
                     });
                     int index = Task.WaitAny(new Task[] { task }, 3000);
                     if (index == 0)

@@ -431,6 +431,7 @@ namespace MeterConnection
             }
             catch (Exception ex)
             {
+                errorMsg = ex.Message;
                 return null;
             }
         }
