@@ -1880,12 +1880,9 @@ namespace Protocol_Tool
                 {
                     try
                     {
-                        byte[] Send = sendBuff;
-                        byte[] rev = revBuff;
-
                         // Must be called with errorMsg empty; any text already in it, for example
                         // from an earlier call, makes this return null.
-                        if (Send == null || rev == null || errorMsg.Length > 0)
+                        if (sendBuff == null || revBuff == null || errorMsg.Length > 0)
                         {
                             return null;
                         }
@@ -1893,8 +1890,8 @@ namespace Protocol_Tool
                         // a request address and a reply header plus two trailing CRC tokens. The
                         // appended 00 00 stands in for that CRC. The command lookup matches only
                         // when sendBuff starts at the address byte, as GetValidBuffer leaves it.
-                        var send = StrHandling.ConvertByteToString_16(Send);
-                        var res = StrHandling.ConvertByteToString_16(rev) + "00 00 ";
+                        var send = StrHandling.ConvertByteToString_16(sendBuff);
+                        var res = StrHandling.ConvertByteToString_16(revBuff) + "00 00 ";
                         var dic = Modbus.RTU.Analysis.AnalysisData(send, res, ref errorMsg);
                         return dic;
                     }
