@@ -1525,10 +1525,9 @@ namespace Protocol_Tool
                 {
                     try
                     {
-                        string sCommand = sendStr;
-                        if ("".Equals(sCommand)) return null;//此处一定要进行判断，增加程序的可行性。 
+                        if ("".Equals(sendStr)) return null;//此处一定要进行判断，增加程序的可行性。 
 
-                        byte[] CommandBufferForCrc = StrHandling.ConvertStringToByte_16(sCommand, false);
+                        byte[] CommandBufferForCrc = StrHandling.ConvertStringToByte_16(sendStr, false);
                         CommandBufferForCrc = CRC.GetCRC16Datas(CommandBufferForCrc);
 
                         return CommandBufferForCrc;
