@@ -863,9 +863,8 @@ namespace Protocol_Tool
                             return false;
                         }
 
-                        foreach (var one in strLine)
+                        foreach (var deviceStr in strLine)
                         {
-                            string deviceStr = one;
                             if (deviceStr.Length == 0)
                             {
                                 continue;
