@@ -117,13 +117,13 @@ namespace Protocol_Tool
         private static byte[] WriteLong(byte[] buf)
         {
             List<byte> writeframe = new List<byte>();
-            writeframe.Add(0x68);
+            writeframe.Add((byte)ResponseCodes.LONG_FRAME);
             writeframe.Add((byte)buf.Length);
             writeframe.Add((byte)buf.Length);
-            writeframe.Add(0x68);
+            writeframe.Add((byte)ResponseCodes.LONG_FRAME);
             writeframe.AddRange(buf);
             writeframe.Add(CheckSum(buf, 0, buf.Length));
-            writeframe.Add(0x16);
+            writeframe.Add((byte)ResponseCodes.FRAME_END);
 
             return writeframe.ToArray();
         }
@@ -136,10 +136,10 @@ namespace Protocol_Tool
         private static byte[] WriteShort(byte[] buf)
         {
             List<byte> writeframe = new List<byte>();
-            writeframe.Add(0x10);
+            writeframe.Add((byte)ResponseCodes.SHORT_FRAME_START);
             writeframe.AddRange(buf);
             writeframe.Add(CheckSum(buf, 0, buf.Length));
-            writeframe.Add(0x16);
+            writeframe.Add((byte)ResponseCodes.FRAME_END);
 
             return writeframe.ToArray();
         }
