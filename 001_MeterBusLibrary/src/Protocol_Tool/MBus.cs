@@ -1493,8 +1493,7 @@ namespace Protocol_Tool
             {
                 try
                 {
-                    byte[] buffer = revBuffer;
-                    if (buffer == null || buffer.Length == 0)
+                    if (revBuffer == null || revBuffer.Length == 0)
                     {
                         errorMsg = "revBuffer Error";
                         return null;
@@ -1502,14 +1501,14 @@ namespace Protocol_Tool
                     // Received bytes are copied into this scratch array, as long as the received
                     // buffer, at the same indices, cursor counting how many have been taken; step
                     // later marks where the kept bytes start.
-                    byte[] buffer_D2 = new byte[buffer.Length];
+                    byte[] frame = new byte[revBuffer.Length];
                     int step = 0;
                     int cursor = 0;
                     int n = 1;
                     // The first byte alone decides which frame layout is expected.
-                    Array.Copy(buffer, cursor, buffer_D2, cursor, n);
+                    Array.Copy(revBuffer, cursor, frame, cursor, n);
                     cursor += n;
-                    switch ((ResponseCodes)buffer_D2[cursor - 1])
+                    switch ((ResponseCodes)frame[cursor - 1])
                     {
                         // ACK keeps step 0 and cursor 1, so the final copy returns just that one
                         // byte.
@@ -1528,16 +1527,16 @@ namespace Protocol_Tool
 
                                 do
                                 {
-                                    Array.Copy(buffer, cursor, buffer_D2, cursor, n);
+                                    Array.Copy(revBuffer, cursor, frame, cursor, n);
                                     cursor += n;
                                 }
                                 while (cursor < shortDataLength);
-                                if (buffer_D2[cursor - 1] != 0x16)
+                                if (frame[cursor - 1] != 0x16)
                                 {
                                     errorMsg = "DataLengthError";
                                     return null;
                                 }
-                                if (buffer_D2[cursor - 2] != CheckSum(buffer_D2, 1, 2))
+                                if (frame[cursor - 2] != CheckSum(frame, 1, 2))
                                 {
                                     errorMsg = "CheckSumError";
                                     return null;
@@ -1563,16 +1562,16 @@ namespace Protocol_Tool
                                 do
                                 {
                                     n = longDataLength - cursor;
-                                    Array.Copy(buffer, cursor, buffer_D2, cursor, n);
+                                    Array.Copy(revBuffer, cursor, frame, cursor, n);
                                     cursor += n;
                                 }
                                 while (cursor < longDataLength);
-                                if (buffer_D2[cursor - 1] != 0x68)
+                                if (frame[cursor - 1] != 0x68)
                                 {
                                     errorMsg = "DataError";
                                     return null;
                                 }
-                                if (buffer_D2[1] != buffer_D2[2])
+                                if (frame[1] != frame[2])
                                 {
                                     errorMsg = "CountError";
                                     return null;
@@ -1580,16 +1579,16 @@ namespace Protocol_Tool
                                 // The full frame is 4 header bytes, L payload bytes, checksum and
                                 // stop byte, so longDataLength becomes L + 6 and the next pass
                                 // copies the rest in one step.
-                                longDataLength += buffer_D2[1] + 2;
+                                longDataLength += frame[1] + 2;
 
                                 do
                                 {
                                     n = longDataLength - cursor;
-                                    Array.Copy(buffer, cursor, buffer_D2, cursor, n);
+                                    Array.Copy(revBuffer, cursor, frame, cursor, n);
                                     cursor += n;
                                 }
                                 while (cursor < longDataLength);
-                                if (buffer_D2[cursor - 1] != 0x16)
+                                if (frame[cursor - 1] != 0x16)
                                 {
                                     errorMsg = "DataLengthError";
                                     return null;
@@ -1597,7 +1596,7 @@ namespace Protocol_Tool
                                 // The checksum covers the L payload bytes starting at index 4,
                                 // since cursor - 6 = L, and must equal the byte just before the
                                 // stop byte.
-                                if (buffer_D2[cursor - 2] != CheckSum(buffer_D2, 4, cursor - 4 - 2))
+                                if (frame[cursor - 2] != CheckSum(frame, 4, cursor - 4 - 2))
                                 {
                                     errorMsg = "CheckSumError";
                                     return null;
@@ -1621,9 +1620,9 @@ namespace Protocol_Tool
                     }
                     // Shifts the kept bytes to index 0 and trims the scratch array to their count;
                     // the result of CopyBuffer on that array is what the caller receives.
-                    Array.Copy(buffer_D2, step, buffer_D2, 0, cursor);
-                    Array.Resize(ref buffer_D2, cursor);
-                    return SYS_Tools.DH_Tools.ByteHandling.CopyBuffer(buffer_D2);
+                    Array.Copy(frame, step, frame, 0, cursor);
+                    Array.Resize(ref frame, cursor);
+                    return SYS_Tools.DH_Tools.ByteHandling.CopyBuffer(frame);
 
                 }
                 catch (Exception e)
