@@ -1531,7 +1531,7 @@ namespace Protocol_Tool
                                     cursor += n;
                                 }
                                 while (cursor < shortDataLength);
-                                if (frame[cursor - 1] != 0x16)
+                                if (frame[cursor - 1] != (byte)ResponseCodes.FRAME_END)
                                 {
                                     errorMsg = "DataLengthError";
                                     return null;
@@ -1566,7 +1566,7 @@ namespace Protocol_Tool
                                     cursor += n;
                                 }
                                 while (cursor < longDataLength);
-                                if (frame[cursor - 1] != 0x68)
+                                if (frame[cursor - 1] != (byte)ResponseCodes.LONG_FRAME)
                                 {
                                     errorMsg = "DataError";
                                     return null;
@@ -1588,7 +1588,7 @@ namespace Protocol_Tool
                                     cursor += n;
                                 }
                                 while (cursor < longDataLength);
-                                if (frame[cursor - 1] != 0x16)
+                                if (frame[cursor - 1] != (byte)ResponseCodes.FRAME_END)
                                 {
                                     errorMsg = "DataLengthError";
                                     return null;
