@@ -899,7 +899,6 @@ namespace Protocol_Tool
                         // stays empty unless a case produces text.
                         decimal value = item.NormalizedValue.Value;
                         string beforeString = item.NormalizedValue.ToString();
-                        MBusDataModel mbusData = item.NormalizedValue;
                         string stringValue = "";
                         // Each case maps one exact key to a ValueCanRead name. Keys not listed
                         // leave valueCanRead at Nodata and the item is dropped, so a new reading
