@@ -127,7 +127,7 @@ namespace MeterBusLibrary
                         firstQualifier = 1;
                         // A code the table does not know leaves Units at its default
                         // ActiveEnergy_Wh, which none of the three tables gives otherwise.
-                        units = extUnits == UnitsVariableData.ActiveEnergy_Wh ? (UnitsVariableData?)null : extUnits;
+                        units = extUnits == UnitsVariableData.ActiveEnergy_Wh ? null : extUnits;
                         magnitude = extMagnitude == int.MinValue ? 0 : extMagnitude;
                     }
                 }
