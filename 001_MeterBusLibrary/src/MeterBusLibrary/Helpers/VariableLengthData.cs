@@ -19,9 +19,9 @@ namespace MeterBusLibrary.Helpers
         public static string ReadString(BinaryReader source)
         {
             int length = source.ReadByte();
-            byte[] negativeBCDNumberBytes = source.ReadBytes(length);
-            Array.Reverse(negativeBCDNumberBytes);
-            return Encoding.ASCII.GetString(negativeBCDNumberBytes);
+            byte[] textBytes = source.ReadBytes(length);
+            Array.Reverse(textBytes);
+            return Encoding.ASCII.GetString(textBytes);
         }
         
         public static object ReadValue(BinaryReader source)
@@ -30,9 +30,9 @@ namespace MeterBusLibrary.Helpers
             if (lvar >= 0x00 && lvar <= 0xBF)
             {
                 //ASCII string with lvar characters (00h = empty string)
-                byte[] negativeBCDNumberBytes = source.ReadBytes(lvar);
-                Array.Reverse(negativeBCDNumberBytes);
-                return Encoding.ASCII.GetString(negativeBCDNumberBytes);
+                byte[] textBytes = source.ReadBytes(lvar);
+                Array.Reverse(textBytes);
+                return Encoding.ASCII.GetString(textBytes);
             }
             else if (lvar >= 0xC0 && lvar <= 0xCF)
             {
