@@ -86,7 +86,6 @@ namespace MeterConnection
                     return null;
                 }
                 socket.Send(sendbuff);
-                var tRev1 = DateTime.Now;
                 // The read blocks for at most timeOut ms; when that expires, Receive throws
                 // SocketException, and the catch logs it and returns null.
                 socket.ReceiveTimeout = timeOut;
@@ -94,7 +93,6 @@ namespace MeterConnection
                 // A single Receive returns what has arrived so far, up to the buffer size, and
                 // returns 0 when the peer has closed, which yields an empty array.
                 int len = socket.Receive(rev);
-                var tRev2 = DateTime.Now;
                 var Ret = new byte[len];
                 Array.Copy(rev, Ret, len);
                 return Ret;
@@ -141,7 +139,6 @@ namespace MeterConnection
                 socket.ReceiveTimeout = Timeout;
                 byte[] rev = new byte[3145728];
                 int len = socket.Receive(rev);
-                var tRev2 = DateTime.Now;
                 var Ret = new byte[len];
                 Array.Copy(rev, Ret, len);
                 return Ret;
