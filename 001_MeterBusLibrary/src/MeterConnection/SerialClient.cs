@@ -235,7 +235,7 @@ namespace MeterConnection
                 comPort.Parity = (Parity)Enum.Parse(typeof(Parity), par);
                 comPort.DataBits = (DataBits)Enum.Parse(typeof(DataBits), dBits);
                 comPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), sBits);
-                var rev = comPort.ActionSeted();
+                comPort.ActionSeted();
                 return true;
             }
             catch (Exception ex)
