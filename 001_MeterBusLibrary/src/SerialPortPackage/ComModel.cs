@@ -207,16 +207,14 @@ namespace SerialPortPackage
         {
             try
             {
-                String buff2 = Command;
-
                 //除去空字符，当缓冲池有接收数据时，将其更改
-                var buff2_1 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2);
+                var formattedOnce = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(Command);
                 // FormatCommand_16 is applied twice, the second pass taking the first pass's
                 // output.
-                var buff2_2 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2_1);
+                var formattedCommand = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(formattedOnce);
 
                 //数据指令转为16进制，并增加校验
-                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(buff2_2);
+                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(formattedCommand);
                 // AddCRC has turned the formatted hex text into bytes with the CRC appended;
                 // CommandWithCRCStr echoes them as hex for the caller before the null check below.
                 CommandWithCRCStr = DH_Tools.StrHandling.ConvertByteToString_16(sendData, 0);
@@ -276,14 +274,12 @@ namespace SerialPortPackage
         {
             try
             {
-                String buff2 = Command;
-
                 //除去空字符，当缓冲池有接收数据时，将其更改
-                var buff2_1 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2);
-                var buff2_2 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2_1);
+                var formattedOnce = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(Command);
+                var formattedCommand = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(formattedOnce);
 
                 //数据指令转为16进制，并增加校验
-                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(buff2_2);
+                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(formattedCommand);
                 CommandWithCRCStr = DH_Tools.StrHandling.ConvertByteToString_16(sendData, 0);
                 if (sendData == null)
                 {
