@@ -226,21 +226,21 @@ namespace SerialPortPackage
                 }
                 // The caller's timeOut is forwarded, but whether this call waits for the reply
                 // still depends on DataReceived.
-                var byteToByte = SendDataByByteCommand(sendData, timeOut);
-                if (byteToByte == null)
+                var revBytes = SendDataByByteCommand(sendData, timeOut);
+                if (revBytes == null)
                 {
                     errorMsg = "revError";
                     revStr = string.Empty;
                     return false;
                 }
-                revStr = DH_Tools.StrHandling.ConvertByteToString_16(byteToByte, 0);
+                revStr = DH_Tools.StrHandling.ConvertByteToString_16(revBytes, 0);
                 var sptList = new List<string>(revStr.Split(' '));
 
                 // RevCheck compares the reply with the request and writes its own errorMsg. On
                 // failure, or on an empty reply, that message is replaced by CheckError, while on
                 // success errorMsg keeps what RevCheck wrote.
-                var modelState1 = Protocol_Tool.Modbus.RTU.RevCheck(sendData, byteToByte, out errorMsg, true, true);
-                if (revStr.Length == 0 || !modelState1)
+                var checkPassed = Protocol_Tool.Modbus.RTU.RevCheck(sendData, revBytes, out errorMsg, true, true);
+                if (revStr.Length == 0 || !checkPassed)
                 {
                     errorMsg = "CheckError";
                     return false;
@@ -288,20 +288,20 @@ namespace SerialPortPackage
                     return false;
                 }
                 // No timeout is passed here, so SendDataByByteCommand's default of 800 applies.
-                var byteToByte = SendDataByByteCommand(sendData);
-                if (byteToByte == null)
+                var revBytes = SendDataByByteCommand(sendData);
+                if (revBytes == null)
                 {
                     errorMsg = "revError";
                     revStr = string.Empty;
                     return false;
                 }
-                revStr = DH_Tools.StrHandling.ConvertByteToString_16(byteToByte, 0);
+                revStr = DH_Tools.StrHandling.ConvertByteToString_16(revBytes, 0);
                 var sptList = new List<string>(revStr.Split(' '));
 
                 // The fourth argument is false here, where SendMessageModbusWithHex passes true,
                 // and an empty reply is not rejected separately.
-                var modelState1 = Protocol_Tool.Modbus.RTU.RevCheck(sendData, byteToByte, out errorMsg, false, true);
-                if (!modelState1)
+                var checkPassed = Protocol_Tool.Modbus.RTU.RevCheck(sendData, revBytes, out errorMsg, false, true);
+                if (!checkPassed)
                 {
                     errorMsg = "CheckError";
                     return false;
