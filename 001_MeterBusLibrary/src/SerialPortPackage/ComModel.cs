@@ -76,7 +76,7 @@ namespace SerialPortPackage
                 comPort.Parity = (Parity)Enum.Parse(typeof(Parity), par);
                 comPort.DataBits = (DataBits)Enum.Parse(typeof(DataBits), dBits);
                 comPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), sBits);
-                var rev = comPort.ActionSeted();
+                comPort.ActionSeted();
                 return true;
             }
             catch (Exception ex)
@@ -250,7 +250,6 @@ namespace SerialPortPackage
                 // reports that as SendError plus the message.
                 sptList.RemoveRange(0, 3);
                 sptList.RemoveRange(sptList.Count - 2, 2);
-                var strExtract = string.Join(" ", sptList.ToArray());
                 return true;
             }
             catch (Exception ex)
@@ -308,7 +307,6 @@ namespace SerialPortPackage
                 }
                 sptList.RemoveRange(0, 3);
                 sptList.RemoveRange(sptList.Count - 2, 2);
-                var strExtract = string.Join(" ", sptList.ToArray());
                 return true;
             }
             catch (Exception ex)
