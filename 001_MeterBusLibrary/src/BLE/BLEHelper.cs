@@ -240,13 +240,12 @@ namespace BLE
                     {
                         if (devices[deviceInfoUpdate.Id] != null)
                         {
-                            string temp = deviceInfoUpdate.Id;
                             // Merges the changed properties into the stored DeviceInformation,
                             // then copies ID and name into the model; that UpdateInfo call also
                             // resets RSSI to int.MinValue, hiding the device until its next
                             // advertisement.
                             devices[deviceInfoUpdate.Id].Update(deviceInfoUpdate);
-                            newDevices[temp].UpdateInfo(devices[deviceInfoUpdate.Id]);
+                            newDevices[deviceInfoUpdate.Id].UpdateInfo(devices[deviceInfoUpdate.Id]);
                         }
                     }
                 }
@@ -266,12 +265,11 @@ namespace BLE
                     {
                         if (devices[deviceInfoUpdate.Id] != null)
                         {
-                            string temp = deviceInfoUpdate.Id;
                             // The watcher entry is dropped but the model is kept, flagged not
                             // alive with no strength, so DevicesList leaves it out and a later
                             // Added reuses it.
                             devices.TryRemove(deviceInfoUpdate.Id, out _);
-                            newDevices[temp].UpdateInfo(null, int.MinValue, true);
+                            newDevices[deviceInfoUpdate.Id].UpdateInfo(null, int.MinValue, true);
                         }
                     }
                 }
