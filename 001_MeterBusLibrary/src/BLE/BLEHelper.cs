@@ -367,7 +367,7 @@ namespace BLE
                     {
                         while (keepRun)
                         {
-                            DeviceInformation deviceInformation = DeviceInformation.CreateFromIdAsync(id).AsTask().Result;
+                            _ = DeviceInformation.CreateFromIdAsync(id).AsTask().Result;
                             BluetoothLEDevice ble_Device = BluetoothLEDevice.FromIdAsync(id).AsTask().Result;
                             // FromIdAsync yields null when no device matches; the loop then tries
                             // again at once.
@@ -606,8 +606,7 @@ namespace BLE
                             if (gattReadResult.Status != GattCommunicationStatus.Success) return gattReadResult.Status.ToString();
                             ble_result = gattReadResult.Value;
 
-                            string converted = "";
-                            string formattedResult = BLE_Info.FormatValueByPresentation(gattReadResult.Value, presentationFormat, out converted);
+                            BLE_Info.FormatValueByPresentation(gattReadResult.Value, presentationFormat, out _);
 
                             // data is the captured local returned after the wait, so the bytes
                             // reach the caller through it rather than through the task result.
@@ -897,12 +896,10 @@ namespace BLE
                 try
                 {
                     if (callback_Characteristic == null) return;
-                    GattCharacteristicProperties properties = callback_Characteristic.CharacteristicProperties;
                     if (ble_Characteristic == null) return;
 
                     IBuffer buffer = args.CharacteristicValue;
-                    string converted = "";
-                    string formattedResult = BLE_Info.FormatValueByPresentation(buffer, presentationFormat, out converted);
+                    BLE_Info.FormatValueByPresentation(buffer, presentationFormat, out _);
                     byte[] data;
                     CryptographicBuffer.CopyToByteArray(buffer, out data);
 
