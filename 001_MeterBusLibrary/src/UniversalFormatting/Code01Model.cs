@@ -385,7 +385,7 @@ namespace UniversalFormatting
                 }
                 // It must also parse as a decimal; any 20-digit integer fits, since decimal holds
                 // about 28 digits.
-                if (SerialNumber.Length != 0 && !decimal.TryParse(SerialNumber, out decimal bb))
+                if (SerialNumber.Length != 0 && !decimal.TryParse(SerialNumber, out _))
                 {
                     errorMsg = "SerialNumberError";
                     return false;
@@ -417,7 +417,7 @@ namespace UniversalFormatting
                 {
                     // TestTime must match the 18-character pattern exactly under the current
                     // culture; a 14-digit time with second precision fails.
-                    DateTime dd = DateTime.ParseExact(TestTime, "yyyyMMddHHmmssffff", CultureInfo.CurrentCulture);
+                    DateTime.ParseExact(TestTime, "yyyyMMddHHmmssffff", CultureInfo.CurrentCulture);
                 }
                 catch (Exception)
                 {
@@ -479,7 +479,7 @@ namespace UniversalFormatting
                     errorMsg = "流水号长度异常" + SerialNumber.Length.ToString();
                     return false;
                 }
-                if (SerialNumber.Length != 0 && !decimal.TryParse(SerialNumber, out decimal bb))
+                if (SerialNumber.Length != 0 && !decimal.TryParse(SerialNumber, out _))
                 {
                     errorMsg = "流水号异常，非数字";
                     return false;
@@ -506,7 +506,7 @@ namespace UniversalFormatting
                 }
                 try
                 {
-                    DateTime dd = DateTime.ParseExact(TestTime, "yyyyMMddHHmmssffff", CultureInfo.CurrentCulture);
+                    DateTime.ParseExact(TestTime, "yyyyMMddHHmmssffff", CultureInfo.CurrentCulture);
                 }
                 catch (Exception)
                 {
