@@ -240,13 +240,12 @@ namespace BLE
                     {
                         if (devices[deviceInfoUpdate.Id] != null)
                         {
-                            string temp = deviceInfoUpdate.Id;
                             // Merges the changed properties into the stored DeviceInformation,
                             // then copies ID and name into the model; that UpdateInfo call also
                             // resets RSSI to int.MinValue, hiding the device until its next
                             // advertisement.
                             devices[deviceInfoUpdate.Id].Update(deviceInfoUpdate);
-                            newDevices[temp].UpdateInfo(devices[deviceInfoUpdate.Id]);
+                            newDevices[deviceInfoUpdate.Id].UpdateInfo(devices[deviceInfoUpdate.Id]);
                         }
                     }
                 }
@@ -266,12 +265,11 @@ namespace BLE
                     {
                         if (devices[deviceInfoUpdate.Id] != null)
                         {
-                            string temp = deviceInfoUpdate.Id;
                             // The watcher entry is dropped but the model is kept, flagged not
                             // alive with no strength, so DevicesList leaves it out and a later
                             // Added reuses it.
                             devices.TryRemove(deviceInfoUpdate.Id, out _);
-                            newDevices[temp].UpdateInfo(null, int.MinValue, true);
+                            newDevices[deviceInfoUpdate.Id].UpdateInfo(null, int.MinValue, true);
                         }
                     }
                 }
@@ -369,7 +367,7 @@ namespace BLE
                     {
                         while (keepRun)
                         {
-                            DeviceInformation deviceInformation = DeviceInformation.CreateFromIdAsync(id).AsTask().Result;
+                            _ = DeviceInformation.CreateFromIdAsync(id).AsTask().Result;
                             BluetoothLEDevice ble_Device = BluetoothLEDevice.FromIdAsync(id).AsTask().Result;
                             // FromIdAsync yields null when no device matches; the loop then tries
                             // again at once.
@@ -608,8 +606,7 @@ namespace BLE
                             if (gattReadResult.Status != GattCommunicationStatus.Success) return gattReadResult.Status.ToString();
                             ble_result = gattReadResult.Value;
 
-                            string converted = "";
-                            string formattedResult = BLE_Info.FormatValueByPresentation(gattReadResult.Value, presentationFormat, out converted);
+                            BLE_Info.FormatValueByPresentation(gattReadResult.Value, presentationFormat, out _);
 
                             // data is the captured local returned after the wait, so the bytes
                             // reach the caller through it rather than through the task result.
@@ -899,12 +896,10 @@ namespace BLE
                 try
                 {
                     if (callback_Characteristic == null) return;
-                    GattCharacteristicProperties properties = callback_Characteristic.CharacteristicProperties;
                     if (ble_Characteristic == null) return;
 
                     IBuffer buffer = args.CharacteristicValue;
-                    string converted = "";
-                    string formattedResult = BLE_Info.FormatValueByPresentation(buffer, presentationFormat, out converted);
+                    BLE_Info.FormatValueByPresentation(buffer, presentationFormat, out _);
                     byte[] data;
                     CryptographicBuffer.CopyToByteArray(buffer, out data);
 

@@ -76,7 +76,7 @@ namespace SerialPortPackage
                 comPort.Parity = (Parity)Enum.Parse(typeof(Parity), par);
                 comPort.DataBits = (DataBits)Enum.Parse(typeof(DataBits), dBits);
                 comPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), sBits);
-                var rev = comPort.ActionSeted();
+                comPort.ActionSeted();
                 return true;
             }
             catch (Exception ex)
@@ -207,16 +207,14 @@ namespace SerialPortPackage
         {
             try
             {
-                String buff2 = Command;
-
                 //除去空字符，当缓冲池有接收数据时，将其更改
-                var buff2_1 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2);
+                var formattedOnce = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(Command);
                 // FormatCommand_16 is applied twice, the second pass taking the first pass's
                 // output.
-                var buff2_2 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2_1);
+                var formattedCommand = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(formattedOnce);
 
                 //数据指令转为16进制，并增加校验
-                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(buff2_2);
+                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(formattedCommand);
                 // AddCRC has turned the formatted hex text into bytes with the CRC appended;
                 // CommandWithCRCStr echoes them as hex for the caller before the null check below.
                 CommandWithCRCStr = DH_Tools.StrHandling.ConvertByteToString_16(sendData, 0);
@@ -228,21 +226,21 @@ namespace SerialPortPackage
                 }
                 // The caller's timeOut is forwarded, but whether this call waits for the reply
                 // still depends on DataReceived.
-                var byteToByte = SendDataByByteCommand(sendData, timeOut);
-                if (byteToByte == null)
+                var revBytes = SendDataByByteCommand(sendData, timeOut);
+                if (revBytes == null)
                 {
                     errorMsg = "revError";
                     revStr = string.Empty;
                     return false;
                 }
-                revStr = DH_Tools.StrHandling.ConvertByteToString_16(byteToByte, 0);
+                revStr = DH_Tools.StrHandling.ConvertByteToString_16(revBytes, 0);
                 var sptList = new List<string>(revStr.Split(' '));
 
                 // RevCheck compares the reply with the request and writes its own errorMsg. On
                 // failure, or on an empty reply, that message is replaced by CheckError, while on
                 // success errorMsg keeps what RevCheck wrote.
-                var modelState1 = Protocol_Tool.Modbus.RTU.RevCheck(sendData, byteToByte, out errorMsg, true, true);
-                if (revStr.Length == 0 || !modelState1)
+                var checkPassed = Protocol_Tool.Modbus.RTU.RevCheck(sendData, revBytes, out errorMsg, true, true);
+                if (revStr.Length == 0 || !checkPassed)
                 {
                     errorMsg = "CheckError";
                     return false;
@@ -252,7 +250,6 @@ namespace SerialPortPackage
                 // reports that as SendError plus the message.
                 sptList.RemoveRange(0, 3);
                 sptList.RemoveRange(sptList.Count - 2, 2);
-                var strExtract = string.Join(" ", sptList.ToArray());
                 return true;
             }
             catch (Exception ex)
@@ -276,14 +273,12 @@ namespace SerialPortPackage
         {
             try
             {
-                String buff2 = Command;
-
                 //除去空字符，当缓冲池有接收数据时，将其更改
-                var buff2_1 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2);
-                var buff2_2 = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(buff2_1);
+                var formattedOnce = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(Command);
+                var formattedCommand = SYS_Tools.DH_Tools.StrHandling.FormatCommand_16(formattedOnce);
 
                 //数据指令转为16进制，并增加校验
-                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(buff2_2);
+                byte[] sendData = Protocol_Tool.Modbus.RTU.AddCRC(formattedCommand);
                 CommandWithCRCStr = DH_Tools.StrHandling.ConvertByteToString_16(sendData, 0);
                 if (sendData == null)
                 {
@@ -292,27 +287,26 @@ namespace SerialPortPackage
                     return false;
                 }
                 // No timeout is passed here, so SendDataByByteCommand's default of 800 applies.
-                var byteToByte = SendDataByByteCommand(sendData);
-                if (byteToByte == null)
+                var revBytes = SendDataByByteCommand(sendData);
+                if (revBytes == null)
                 {
                     errorMsg = "revError";
                     revStr = string.Empty;
                     return false;
                 }
-                revStr = DH_Tools.StrHandling.ConvertByteToString_16(byteToByte, 0);
+                revStr = DH_Tools.StrHandling.ConvertByteToString_16(revBytes, 0);
                 var sptList = new List<string>(revStr.Split(' '));
 
                 // The fourth argument is false here, where SendMessageModbusWithHex passes true,
                 // and an empty reply is not rejected separately.
-                var modelState1 = Protocol_Tool.Modbus.RTU.RevCheck(sendData, byteToByte, out errorMsg, false, true);
-                if (!modelState1)
+                var checkPassed = Protocol_Tool.Modbus.RTU.RevCheck(sendData, revBytes, out errorMsg, false, true);
+                if (!checkPassed)
                 {
                     errorMsg = "CheckError";
                     return false;
                 }
                 sptList.RemoveRange(0, 3);
                 sptList.RemoveRange(sptList.Count - 2, 2);
-                var strExtract = string.Join(" ", sptList.ToArray());
                 return true;
             }
             catch (Exception ex)
