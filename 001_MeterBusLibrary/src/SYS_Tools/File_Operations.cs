@@ -690,7 +690,7 @@ namespace SYS_Tools
                 }
             }
 
-            public static bool WriteBinaryFileGeneric(string path, string filename, byte[] www, ref string errorMsg)
+            public static bool WriteBinaryFileGeneric(string path, string filename, byte[] bytes, ref string errorMsg)
             {
                 // Creates the folder first; path and filename are joined without a separator.
                 if (!Directory.Exists(path))
@@ -698,14 +698,14 @@ namespace SYS_Tools
                     Directory.CreateDirectory(path);
                 }
                 string totalPath = path + filename;
-                return WriteBinaryFileGeneric(totalPath, www, ref errorMsg);
+                return WriteBinaryFileGeneric(totalPath, bytes, ref errorMsg);
             }
             /// <summary>
             /// FileMode.Create replaces any existing file, unlike the append used for records. Only
             /// write errors are reported through errorMsg; failing to open the file throws to the
             /// caller.
             /// </summary>
-            public static bool WriteBinaryFileGeneric(string fileName, byte[] www, ref string errorMsg)
+            public static bool WriteBinaryFileGeneric(string fileName, byte[] bytes, ref string errorMsg)
             {
                 using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
                 {
@@ -714,7 +714,7 @@ namespace SYS_Tools
                         BinaryWriter wF = new BinaryWriter(stream);
                         // BinaryWriter.Write(byte[]) writes the array as is, with no length
                         // prefix.
-                        wF.Write(www);
+                        wF.Write(bytes);
                         wF.Close();
                         return true;
                     }
