@@ -517,7 +517,6 @@ namespace SYS_Tools
             }
 
             List<string> sum = new List<string>();
-            string path = "";
 
             // Each line is kept without its line break; the encoding comes from a byte order mark,
             // otherwise UTF-8.
@@ -782,7 +781,6 @@ namespace SYS_Tools
             private static string AnalysisBinOne(byte[] bytemsg, ref string errorMessage)
             {
                 errorMessage = "";
-                StringBuilder codebsb = new StringBuilder();
                 string str = "";
                 string ss = "";
 
