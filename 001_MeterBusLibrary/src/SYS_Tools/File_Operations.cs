@@ -634,8 +634,7 @@ namespace SYS_Tools
             {
                 try
                 {
-                    string totalPath = path;
-                    using FileStream fs = new FileStream(totalPath, FileMode.Open, FileAccess.Read);
+                    using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                     using BinaryReader br = new BinaryReader(fs);
                     List<byte> bytemsg = new List<byte>();
                     // PeekChar returns -1 at the end of the stream, so an empty file skips the
