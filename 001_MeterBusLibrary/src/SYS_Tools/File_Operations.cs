@@ -517,7 +517,6 @@ namespace SYS_Tools
             }
 
             List<string> sum = new List<string>();
-            string path = "";
 
             // Each line is kept without its line break; the encoding comes from a byte order mark,
             // otherwise UTF-8.
@@ -635,8 +634,7 @@ namespace SYS_Tools
             {
                 try
                 {
-                    string totalPath = path;
-                    using FileStream fs = new FileStream(totalPath, FileMode.Open, FileAccess.Read);
+                    using FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                     using BinaryReader br = new BinaryReader(fs);
                     List<byte> bytemsg = new List<byte>();
                     // PeekChar returns -1 at the end of the stream, so an empty file skips the
@@ -690,7 +688,7 @@ namespace SYS_Tools
                 }
             }
 
-            public static bool WriteBinaryFileGeneric(string path, string filename, byte[] www, ref string errorMsg)
+            public static bool WriteBinaryFileGeneric(string path, string filename, byte[] bytes, ref string errorMsg)
             {
                 // Creates the folder first; path and filename are joined without a separator.
                 if (!Directory.Exists(path))
@@ -698,14 +696,14 @@ namespace SYS_Tools
                     Directory.CreateDirectory(path);
                 }
                 string totalPath = path + filename;
-                return WriteBinaryFileGeneric(totalPath, www, ref errorMsg);
+                return WriteBinaryFileGeneric(totalPath, bytes, ref errorMsg);
             }
             /// <summary>
             /// FileMode.Create replaces any existing file, unlike the append used for records. Only
             /// write errors are reported through errorMsg; failing to open the file throws to the
             /// caller.
             /// </summary>
-            public static bool WriteBinaryFileGeneric(string fileName, byte[] www, ref string errorMsg)
+            public static bool WriteBinaryFileGeneric(string fileName, byte[] bytes, ref string errorMsg)
             {
                 using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
                 {
@@ -714,7 +712,7 @@ namespace SYS_Tools
                         BinaryWriter wF = new BinaryWriter(stream);
                         // BinaryWriter.Write(byte[]) writes the array as is, with no length
                         // prefix.
-                        wF.Write(www);
+                        wF.Write(bytes);
                         wF.Close();
                         return true;
                     }
@@ -782,7 +780,6 @@ namespace SYS_Tools
             private static string AnalysisBinOne(byte[] bytemsg, ref string errorMessage)
             {
                 errorMessage = "";
-                StringBuilder codebsb = new StringBuilder();
                 string str = "";
                 string ss = "";
 
