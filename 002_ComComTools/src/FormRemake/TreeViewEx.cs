@@ -11,7 +11,7 @@ namespace FormRemake
     {
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 515)
+            if (m.Msg == WM_LBUTTONDBLCLK)
             {
                 m.Result = IntPtr.Zero;
                 return;
