@@ -518,12 +518,11 @@ namespace Com_ComTools
 			bool result;
 			try
 			{
-				string command = Command;
-				string command2 = StrHandling.FormatCommand_16(command);
-				string command3 = StrHandling.FormatCommand_16(command2);
-				byte[] array = RTU.AddCRC(command3);
-				CommandWithCRCStr = StrHandling.ConvertByteToString_16(array, 0);
-				if (array == null)
+				string formatted = StrHandling.FormatCommand_16(Command);
+				string reformatted = StrHandling.FormatCommand_16(formatted);
+				byte[] sendBuf = RTU.AddCRC(reformatted);
+				CommandWithCRCStr = StrHandling.ConvertByteToString_16(sendBuf, 0);
+				if (sendBuf == null)
 				{
 					errorMsg = "CommandError";
 					revStr = string.Empty;
@@ -531,8 +530,8 @@ namespace Com_ComTools
 				}
 				else
 				{
-					byte[] array2 = this.SendDataByByteCommand(array, timeOut);
-					if (array2 == null)
+					byte[] revBuf = this.SendDataByByteCommand(sendBuf, timeOut);
+					if (revBuf == null)
 					{
 						errorMsg = "revError";
 						revStr = string.Empty;
@@ -540,15 +539,15 @@ namespace Com_ComTools
 					}
 					else
 					{
-						revStr = StrHandling.ConvertByteToString_16(array2, 0);
+						revStr = StrHandling.ConvertByteToString_16(revBuf, 0);
 						List<string> list = new List<string>(revStr.Split(new char[]
 						{
 							' '
 						}));
 						// This call differs from the one in SendMessageModbusWithHexWithoutCRCChek
 						// only in its third argument being true.
-						bool flag = RTU.RevCheck(array, array2, out errorMsg, true, true);
-						if (revStr.Length == 0 || !flag)
+						bool chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, true, true);
+						if (revStr.Length == 0 || !chk)
 						{
 							errorMsg = "CheckError";
 							result = false;
@@ -559,7 +558,6 @@ namespace Com_ComTools
 							// the catch turns into "SendError".
 							list.RemoveRange(0, 3);
 							list.RemoveRange(list.Count - 2, 2);
-							string text = string.Join(" ", list);
 							result = true;
 						}
 					}
@@ -583,12 +581,11 @@ namespace Com_ComTools
 			bool result;
 			try
 			{
-				string command = Command;
-				string command2 = StrHandling.FormatCommand_16(command);
-				string command3 = StrHandling.FormatCommand_16(command2);
-				byte[] array = RTU.AddCRC(command3);
-				CommandWithCRCStr = StrHandling.ConvertByteToString_16(array, 0);
-				if (array == null)
+				string formatted = StrHandling.FormatCommand_16(Command);
+				string reformatted = StrHandling.FormatCommand_16(formatted);
+				byte[] sendBuf = RTU.AddCRC(reformatted);
+				CommandWithCRCStr = StrHandling.ConvertByteToString_16(sendBuf, 0);
+				if (sendBuf == null)
 				{
 					errorMsg = "CommandError";
 					revStr = string.Empty;
@@ -596,8 +593,8 @@ namespace Com_ComTools
 				}
 				else
 				{
-					byte[] array2 = this.SendDataByByteCommand(array, 800);
-					if (array2 == null)
+					byte[] revBuf = this.SendDataByByteCommand(sendBuf, 800);
+					if (revBuf == null)
 					{
 						errorMsg = "revError";
 						revStr = string.Empty;
@@ -605,13 +602,13 @@ namespace Com_ComTools
 					}
 					else
 					{
-						revStr = StrHandling.ConvertByteToString_16(array2, 0);
+						revStr = StrHandling.ConvertByteToString_16(revBuf, 0);
 						List<string> list = new List<string>(revStr.Split(new char[]
 						{
 							' '
 						}));
-						bool flag = RTU.RevCheck(array, array2, out errorMsg, false, true);
-						if (!flag)
+						bool chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, false, true);
+						if (!chk)
 						{
 							errorMsg = "CheckError";
 							result = false;
@@ -620,7 +617,6 @@ namespace Com_ComTools
 						{
 							list.RemoveRange(0, 3);
 							list.RemoveRange(list.Count - 2, 2);
-							string text = string.Join(" ", list);
 							result = true;
 						}
 					}
