@@ -575,9 +575,8 @@ namespace Com_ComTools
             try
             {
 
-                var transForm = Command;
                 // FormatCommand_16 runs twice on the command before the CRC is added.
-                var formatAdd = (StrHandling.FormatCommand_16(transForm));
+                var formatAdd = (StrHandling.FormatCommand_16(Command));
                 var rwFormat= (StrHandling.FormatCommand_16(formatAdd));
 
                 var sendBuf = RTU.AddCRC(rwFormat);
@@ -618,7 +617,6 @@ namespace Com_ComTools
                 // ends in SendError.
                 revStrList.RemoveRange(0, 3);//删除头
                 revStrList.RemoveRange(revStrList.Count - 2, 2);//删除CRC
-                var rstr = string.Join(" ", revStrList);//拼接新的字符串
                 return true;
             }
             catch (Exception ex)
@@ -640,8 +638,7 @@ namespace Com_ComTools
             try
             {
                 
-                var transForm = Command;
-                var formatAdd = (StrHandling.FormatCommand_16(transForm));
+                var formatAdd = (StrHandling.FormatCommand_16(Command));
                 var rwFormat = (StrHandling.FormatCommand_16(formatAdd));
 
                 var sendBuf = RTU.AddCRC(rwFormat);
@@ -676,7 +673,6 @@ namespace Com_ComTools
                 // As above, a reply of fewer than five tokens throws here and returns SendError.
                 revStrList.RemoveRange(0, 3); //删除头
                 revStrList.RemoveRange(revStrList.Count - 2, 2); //删除CRC
-                var rstr = string.Join(" ", revStrList); //拼接新的字符串
                 return true;
             }
             catch (Exception ex)
