@@ -224,30 +224,30 @@ namespace Com_ComTools
 		/// </summary>
 		private bool OpenComPort()
 		{
-			string text = this.chkComPortParam();
+			string errorMsg = this.chkComPortParam();
 			bool result;
-			if (!"".Equals(text.Trim()))
+			if (!"".Equals(errorMsg.Trim()))
 			{
-				MsgShow.Warning(text);
+				MsgShow.Warning(errorMsg);
 				result = false;
 			}
 			else
 			{
 				try
 				{
-					string text2 = "";
+					string err = "";
 					if (this.comPort != null)
 					{
-						this.comPort.DisConnect(ref text2);
+						this.comPort.DisConnect(ref err);
 					}
 					this.comPort = new SerialClient(this.cmbPort.Text, this.cmbBaud.Text, this.cmbCheck.Text, this.cmbData.Text, this.cmbStop.Text);
 					if (this.DataReceived != null)
 					{
 						this.comPort.DataReceived += this.uartPort_DataReceived;
 					}
-					if (!this.comPort.Connect(ref text2, 1000))
+					if (!this.comPort.Connect(ref err, 1000))
 					{
-						throw new Exception(text2);
+						throw new Exception(err);
 					}
 					if (this.OpenCom != null)
 					{
@@ -822,8 +822,8 @@ namespace Com_ComTools
 		/// </summary>
 		private void uartPort_DataReceived(byte[] data)
 		{
-			string data2 = "";
-			this.DataReceived(DHConverter.ArrayToHexStr(data, ref data2));
+			string errorMsg = "";
+			this.DataReceived(DHConverter.ArrayToHexStr(data, ref errorMsg));
 		}
 
 		private SerialClient comPort;
