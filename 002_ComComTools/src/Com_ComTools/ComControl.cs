@@ -397,9 +397,8 @@ namespace Com_ComTools
 			try
 			{
 				errorMsg = "";
-				List<string> list = new List<string>();
 				this.cmbBaud.Items.Clear();
-				bool flag = false;
+				bool resultSelected = false;
 				foreach (string text in BaudList)
 				{
 					if (!ComBasic.BasicBaudList.Contains(text))
@@ -410,15 +409,14 @@ namespace Com_ComTools
 					{
 						if (selected == text)
 						{
-							flag = true;
+							resultSelected = true;
 						}
-						list.Add(text);
 						this.cmbBaud.Items.Add(text);
 					}
 				}
 				// If selected was not kept, the first item is chosen; an empty resulting list
 				// makes setting SelectedIndex to 0 throw, which the catch returns as false.
-				if (!flag)
+				if (!resultSelected)
 				{
 					this.cmbBaud.SelectedIndex = 0;
 				}
@@ -453,9 +451,8 @@ namespace Com_ComTools
 			try
 			{
 				errorMsg = "";
-				List<string> list = new List<string>();
 				this.cmbBaud.Items.Clear();
-				bool flag = false;
+				bool resultSelected = false;
 				foreach (string text in BaudList)
 				{
 					if (!ComBasic.BasicBaudList.Contains(text))
@@ -466,13 +463,12 @@ namespace Com_ComTools
 					{
 						if (selected == text)
 						{
-							flag = true;
+							resultSelected = true;
 						}
-						list.Add(text);
 						this.cmbBaud.Items.Add(text);
 					}
 				}
-				if (!flag)
+				if (!resultSelected)
 				{
 					this.cmbBaud.SelectedIndex = 0;
 				}

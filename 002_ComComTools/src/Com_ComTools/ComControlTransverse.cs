@@ -436,7 +436,6 @@ namespace Com_ComTools
         public bool SetCmbBaudAndLock(List<string> BaudList, string selected, out string errorMsg)
         {
             errorMsg = "";
-            List<string> tmplist = new List<string>();
             try
             {
                 cmbBaud.Items.Clear();
@@ -455,7 +454,6 @@ namespace Com_ComTools
                         if (selected == item)
                             resultSelected = true;
                     }
-                    tmplist.Add(item);
                     cmbBaud.Items.Add(item);
                 }
                 // Example: BaudList {"9600", "X"} with selected "19200", where "X" is not in
@@ -498,7 +496,6 @@ namespace Com_ComTools
         public bool SetCmbBaud(List<string> BaudList, string selected, out string errorMsg)
         {
             errorMsg = "";
-            List<string> tmplist = new List<string>();
             try
             {
                 cmbBaud.Items.Clear();
@@ -517,7 +514,6 @@ namespace Com_ComTools
                         if (selected == item)
                             resultSelected = true;
                     }
-                    tmplist.Add(item);
                     cmbBaud.Items.Add(item);
                 }
                 if (!resultSelected)
