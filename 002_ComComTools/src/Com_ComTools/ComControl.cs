@@ -224,30 +224,30 @@ namespace Com_ComTools
 		/// </summary>
 		private bool OpenComPort()
 		{
-			string text = this.chkComPortParam();
+			string errorMsg = this.chkComPortParam();
 			bool result;
-			if (!"".Equals(text.Trim()))
+			if (!"".Equals(errorMsg.Trim()))
 			{
-				MsgShow.Warning(text);
+				MsgShow.Warning(errorMsg);
 				result = false;
 			}
 			else
 			{
 				try
 				{
-					string text2 = "";
+					string err = "";
 					if (this.comPort != null)
 					{
-						this.comPort.DisConnect(ref text2);
+						this.comPort.DisConnect(ref err);
 					}
 					this.comPort = new SerialClient(this.cmbPort.Text, this.cmbBaud.Text, this.cmbCheck.Text, this.cmbData.Text, this.cmbStop.Text);
 					if (this.DataReceived != null)
 					{
 						this.comPort.DataReceived += this.uartPort_DataReceived;
 					}
-					if (!this.comPort.Connect(ref text2, 1000))
+					if (!this.comPort.Connect(ref err, 1000))
 					{
-						throw new Exception(text2);
+						throw new Exception(err);
 					}
 					if (this.OpenCom != null)
 					{
@@ -397,9 +397,8 @@ namespace Com_ComTools
 			try
 			{
 				errorMsg = "";
-				List<string> list = new List<string>();
 				this.cmbBaud.Items.Clear();
-				bool flag = false;
+				bool resultSelected = false;
 				foreach (string text in BaudList)
 				{
 					if (!ComBasic.BasicBaudList.Contains(text))
@@ -410,15 +409,14 @@ namespace Com_ComTools
 					{
 						if (selected == text)
 						{
-							flag = true;
+							resultSelected = true;
 						}
-						list.Add(text);
 						this.cmbBaud.Items.Add(text);
 					}
 				}
 				// If selected was not kept, the first item is chosen; an empty resulting list
 				// makes setting SelectedIndex to 0 throw, which the catch returns as false.
-				if (!flag)
+				if (!resultSelected)
 				{
 					this.cmbBaud.SelectedIndex = 0;
 				}
@@ -453,9 +451,8 @@ namespace Com_ComTools
 			try
 			{
 				errorMsg = "";
-				List<string> list = new List<string>();
 				this.cmbBaud.Items.Clear();
-				bool flag = false;
+				bool resultSelected = false;
 				foreach (string text in BaudList)
 				{
 					if (!ComBasic.BasicBaudList.Contains(text))
@@ -466,13 +463,12 @@ namespace Com_ComTools
 					{
 						if (selected == text)
 						{
-							flag = true;
+							resultSelected = true;
 						}
-						list.Add(text);
 						this.cmbBaud.Items.Add(text);
 					}
 				}
-				if (!flag)
+				if (!resultSelected)
 				{
 					this.cmbBaud.SelectedIndex = 0;
 				}
@@ -518,12 +514,11 @@ namespace Com_ComTools
 			bool result;
 			try
 			{
-				string command = Command;
-				string command2 = StrHandling.FormatCommand_16(command);
-				string command3 = StrHandling.FormatCommand_16(command2);
-				byte[] array = RTU.AddCRC(command3);
-				CommandWithCRCStr = StrHandling.ConvertByteToString_16(array, 0);
-				if (array == null)
+				string formatted = StrHandling.FormatCommand_16(Command);
+				string reformatted = StrHandling.FormatCommand_16(formatted);
+				byte[] sendBuf = RTU.AddCRC(reformatted);
+				CommandWithCRCStr = StrHandling.ConvertByteToString_16(sendBuf, 0);
+				if (sendBuf == null)
 				{
 					errorMsg = "CommandError";
 					revStr = string.Empty;
@@ -531,8 +526,8 @@ namespace Com_ComTools
 				}
 				else
 				{
-					byte[] array2 = this.SendDataByByteCommand(array, timeOut);
-					if (array2 == null)
+					byte[] revBuf = this.SendDataByByteCommand(sendBuf, timeOut);
+					if (revBuf == null)
 					{
 						errorMsg = "revError";
 						revStr = string.Empty;
@@ -540,15 +535,15 @@ namespace Com_ComTools
 					}
 					else
 					{
-						revStr = StrHandling.ConvertByteToString_16(array2, 0);
+						revStr = StrHandling.ConvertByteToString_16(revBuf, 0);
 						List<string> list = new List<string>(revStr.Split(new char[]
 						{
 							' '
 						}));
 						// This call differs from the one in SendMessageModbusWithHexWithoutCRCChek
 						// only in its third argument being true.
-						bool flag = RTU.RevCheck(array, array2, out errorMsg, true, true);
-						if (revStr.Length == 0 || !flag)
+						bool chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, true, true);
+						if (revStr.Length == 0 || !chk)
 						{
 							errorMsg = "CheckError";
 							result = false;
@@ -559,7 +554,6 @@ namespace Com_ComTools
 							// the catch turns into "SendError".
 							list.RemoveRange(0, 3);
 							list.RemoveRange(list.Count - 2, 2);
-							string text = string.Join(" ", list);
 							result = true;
 						}
 					}
@@ -583,12 +577,11 @@ namespace Com_ComTools
 			bool result;
 			try
 			{
-				string command = Command;
-				string command2 = StrHandling.FormatCommand_16(command);
-				string command3 = StrHandling.FormatCommand_16(command2);
-				byte[] array = RTU.AddCRC(command3);
-				CommandWithCRCStr = StrHandling.ConvertByteToString_16(array, 0);
-				if (array == null)
+				string formatted = StrHandling.FormatCommand_16(Command);
+				string reformatted = StrHandling.FormatCommand_16(formatted);
+				byte[] sendBuf = RTU.AddCRC(reformatted);
+				CommandWithCRCStr = StrHandling.ConvertByteToString_16(sendBuf, 0);
+				if (sendBuf == null)
 				{
 					errorMsg = "CommandError";
 					revStr = string.Empty;
@@ -596,8 +589,8 @@ namespace Com_ComTools
 				}
 				else
 				{
-					byte[] array2 = this.SendDataByByteCommand(array, 800);
-					if (array2 == null)
+					byte[] revBuf = this.SendDataByByteCommand(sendBuf, 800);
+					if (revBuf == null)
 					{
 						errorMsg = "revError";
 						revStr = string.Empty;
@@ -605,13 +598,13 @@ namespace Com_ComTools
 					}
 					else
 					{
-						revStr = StrHandling.ConvertByteToString_16(array2, 0);
+						revStr = StrHandling.ConvertByteToString_16(revBuf, 0);
 						List<string> list = new List<string>(revStr.Split(new char[]
 						{
 							' '
 						}));
-						bool flag = RTU.RevCheck(array, array2, out errorMsg, false, true);
-						if (!flag)
+						bool chk = RTU.RevCheck(sendBuf, revBuf, out errorMsg, false, true);
+						if (!chk)
 						{
 							errorMsg = "CheckError";
 							result = false;
@@ -620,7 +613,6 @@ namespace Com_ComTools
 						{
 							list.RemoveRange(0, 3);
 							list.RemoveRange(list.Count - 2, 2);
-							string text = string.Join(" ", list);
 							result = true;
 						}
 					}
@@ -826,8 +818,8 @@ namespace Com_ComTools
 		/// </summary>
 		private void uartPort_DataReceived(byte[] data)
 		{
-			string data2 = "";
-			this.DataReceived(DHConverter.ArrayToHexStr(data, ref data2));
+			string errorMsg = "";
+			this.DataReceived(DHConverter.ArrayToHexStr(data, ref errorMsg));
 		}
 
 		private SerialClient comPort;

@@ -436,7 +436,6 @@ namespace Com_ComTools
         public bool SetCmbBaudAndLock(List<string> BaudList, string selected, out string errorMsg)
         {
             errorMsg = "";
-            List<string> tmplist = new List<string>();
             try
             {
                 cmbBaud.Items.Clear();
@@ -455,7 +454,6 @@ namespace Com_ComTools
                         if (selected == item)
                             resultSelected = true;
                     }
-                    tmplist.Add(item);
                     cmbBaud.Items.Add(item);
                 }
                 // Example: BaudList {"9600", "X"} with selected "19200", where "X" is not in
@@ -498,7 +496,6 @@ namespace Com_ComTools
         public bool SetCmbBaud(List<string> BaudList, string selected, out string errorMsg)
         {
             errorMsg = "";
-            List<string> tmplist = new List<string>();
             try
             {
                 cmbBaud.Items.Clear();
@@ -517,7 +514,6 @@ namespace Com_ComTools
                         if (selected == item)
                             resultSelected = true;
                     }
-                    tmplist.Add(item);
                     cmbBaud.Items.Add(item);
                 }
                 if (!resultSelected)
@@ -575,9 +571,8 @@ namespace Com_ComTools
             try
             {
 
-                var transForm = Command;
                 // FormatCommand_16 runs twice on the command before the CRC is added.
-                var formatAdd = (StrHandling.FormatCommand_16(transForm));
+                var formatAdd = (StrHandling.FormatCommand_16(Command));
                 var rwFormat= (StrHandling.FormatCommand_16(formatAdd));
 
                 var sendBuf = RTU.AddCRC(rwFormat);
@@ -618,7 +613,6 @@ namespace Com_ComTools
                 // ends in SendError.
                 revStrList.RemoveRange(0, 3);//删除头
                 revStrList.RemoveRange(revStrList.Count - 2, 2);//删除CRC
-                var rstr = string.Join(" ", revStrList);//拼接新的字符串
                 return true;
             }
             catch (Exception ex)
@@ -640,8 +634,7 @@ namespace Com_ComTools
             try
             {
                 
-                var transForm = Command;
-                var formatAdd = (StrHandling.FormatCommand_16(transForm));
+                var formatAdd = (StrHandling.FormatCommand_16(Command));
                 var rwFormat = (StrHandling.FormatCommand_16(formatAdd));
 
                 var sendBuf = RTU.AddCRC(rwFormat);
@@ -676,7 +669,6 @@ namespace Com_ComTools
                 // As above, a reply of fewer than five tokens throws here and returns SendError.
                 revStrList.RemoveRange(0, 3); //删除头
                 revStrList.RemoveRange(revStrList.Count - 2, 2); //删除CRC
-                var rstr = string.Join(" ", revStrList); //拼接新的字符串
                 return true;
             }
             catch (Exception ex)
